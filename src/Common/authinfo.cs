@@ -1,0 +1,8 @@
+namespace DominaCloud
+{
+	public class authInfo
+	{
+		public string username { get; set; }
+		public string hash { get; set; }
+	}
+}

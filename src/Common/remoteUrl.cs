@@ -1,0 +1,7 @@
+namespace DominaCloud
+{
+	public class remoteUrl
+	{
+		public string Url { get; set; }
+	}
+}

@@ -1,0 +1,7 @@
+namespace DominaCloud
+{
+    public interface AddressBookInterface
+    {
+        void hasItem(int numberOfItem);
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+public struct GFEvent
+{
+    public string id;
+    public char eventType;
+    public DateTime eventDate;
+}

@@ -1,0 +1,9 @@
+using AndroidX.RecyclerView.Widget;
+
+namespace DominaCloud
+{
+    public interface IOnStartDragListener
+    {
+        void OnStartDrag(RecyclerView.ViewHolder viewHolder);
+    }
+}

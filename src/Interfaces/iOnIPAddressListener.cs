@@ -1,0 +1,7 @@
+namespace DominaCloud
+{
+    public interface iOnIOTIpAddressListener
+    {
+        void onIdentifyIPAddress(string macAddress, bool isCloud);
+    }
+}
