@@ -18,8 +18,7 @@ using Android.Widget;
 using Plugin.CurrentActivity;
 using AndroidX.Fragment.App;
 using AndroidX.RecyclerView.Widget;
-using AVEbusSharp;
-using static AVEbusSharp.AVEDominaPlus;
+using AVEbusSharp.AVEDominaPlus;
 
 using dominacloud_ios.ServiceClasses;
 using System.Threading.Tasks;
@@ -29,7 +28,7 @@ using System.Timers;
 
 namespace DominaCloud
 {
-	public class WiFiFragment : AndroidX.Fragment.App.Fragment, iOnClickItemListener
+	public class WiFiFragment : AndroidX.Fragment.App.Fragment, iOnClickItemListener, iOnLongClickItemListener
 	{
         AveIOT aveiot = new AveIOT();
 
@@ -389,7 +388,7 @@ namespace DominaCloud
 
 			var view = base.LayoutInflater.Inflate(Resource.Layout.addressbook_layout, null);
 			LinearLayoutManager layoutManager = new LinearLayoutManager(Activity);
-			ImpiantoIOTAdapter adapter = new ImpiantoIOTAdapter(impianti, this);
+			ImpiantoIOTAdapter adapter = new ImpiantoIOTAdapter(impianti, this, this);
 
 			using (var builder = new AlertDialog.Builder(GlobalValues.mainVC))
 			{

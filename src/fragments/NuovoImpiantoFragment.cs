@@ -5,7 +5,6 @@ using Android.Widget;
 using AndroidX.Fragment.App;
 using AndroidX.RecyclerView.Widget;
 using DominaCloud;
-using DominaCloud.Adapters;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -128,7 +128,7 @@ namespace DominaCloud
                         device,
                         remLog,
                         ConnectionSupport.GetCookieContainer(device.Impianto),
-                        fromScan: false);
+                        only_logged: false);
                         return;
                 }
                 else {
@@ -137,7 +137,7 @@ namespace DominaCloud
                         device,
                         remLog,
                         new System.Net.CookieContainer(),
-                        fromScan: false);
+                        only_logged: false);
                     return;
                 }
             };

@@ -10,9 +10,7 @@ using AndroidX.Core.Content;
 using AndroidX.Fragment.App;
 using dominacloud_ios.ServiceClasses;
 using DominaCloud;
-using DominaCloud.Helper;
 using DominaCloud.ServiceClasses;
-using Languages;
 using NetworkLocation.Utility;
 using Newtonsoft.Json;
 using System;
@@ -29,7 +27,6 @@ using Debug = System.Diagnostics.Debug;
 using Polly;
 using Polly.Retry;
 using System.Threading.Tasks;
-using SGTC_Layout;
 using System.Timers;
 
 namespace DominaCloud.Fragments

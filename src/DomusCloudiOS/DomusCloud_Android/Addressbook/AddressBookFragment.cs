@@ -29,7 +29,6 @@ using dominacloud_ios.ServiceClasses;
 using Google.Android.Material.Dialog;
 using Java.Net;
 using Polly;
-using TouchTracking;
 
 
 namespace DominaCloud

@@ -18,7 +18,6 @@ using AndroidX.Fragment.App;
 using DominaCloud.Fragments;
 using Android.Views;
 using Android.Views.InputMethods;
-using DominaCloud.WebService;
 using System.Threading.Tasks;
 using Android.Graphics;
  
@@ -264,7 +263,7 @@ namespace DominaCloud
             RunOnUiThread(() => loadingOverlay.Visibility = (show ? ViewStates.Visible : ViewStates.Gone));
         }
         
-        public void SetOverlayText(String text, int percentage)
+        public void SetOverlayText(String text, int percentage = -1)
         {
             RunOnUiThread(() =>
             {
