@@ -141,7 +141,7 @@ namespace DominaCloud
 					var jsonString = System.Text.Encoding.Default.GetString(response);
 					dynamic dynObj = JsonConvert.DeserializeObject(jsonString);
 					var systemId = (string)dynObj["systemId"];
-					var cookie = new Cookie("systemId", systemId, "/", "cloud-vendor.example");
+					var cookie = new Cookie("systemId", systemId, "/", Environment.GetEnvironmentVariable("DOMINACLOUD_COOKIE_DOMAIN") ?? "cloud-vendor.example");
 					cookies.Add(cookie);
 				}
 				catch (WebException)

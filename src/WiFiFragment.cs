@@ -248,7 +248,7 @@ namespace DominaCloud
 					btnAnullaImportazione.Click += (a, b) =>
 					{
 
-						threadSearch.Abort();
+						threadSearch = null; GlobalValues.HideWait();
 					};
 				}
 			});
@@ -257,7 +257,8 @@ namespace DominaCloud
 			{
 				try
 				{
-					impianti = sendUDPMulticastMessageAndWaitResponse("224.0.0.1", 6000, "ALL");
+					impianti = sendUDPMulticastMessageAndWaitResponse(AveIOT.SearchGroup.Address.ToString(), AveIOT.SearchGroup.Port, "ALL");
+					if (threadSearch != Thread.CurrentThread) return;
 					if (impianti.Count > 0)
 					{
 						Activity.RunOnUiThread(() =>

@@ -116,9 +116,9 @@ namespace DominaCloud
             }
         }
 
-        private static string oldConnectionHost = "rds2.example";
-        private static string newConnectionHost = "rds3.example";
-        private static string debugConnectionHost = "cloudtest.example";
+        private static string oldConnectionHost = Environment.GetEnvironmentVariable("DOMINACLOUD_CLOUD_HOST") ?? "rds2.example";
+        private static string newConnectionHost = Environment.GetEnvironmentVariable("DOMINACLOUD_CLOUD_HOST") ?? "rds3.example";
+        private static string debugConnectionHost = Environment.GetEnvironmentVariable("DOMINACLOUD_CLOUD_HOST") ?? "cloudtest.example";
 
         public static string connectionHost {
             get {

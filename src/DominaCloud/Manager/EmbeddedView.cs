@@ -23,12 +23,12 @@ namespace DominaCloud
 
         private static String getRemoteEmbeddedVersion()
         {
-            return "https://cloud.example/iot/ver.php";
+            return "https://" + (Environment.GetEnvironmentVariable("DOMINACLOUD_UPDATE_HOST") ?? "cloud.example") + "/iot/ver.php";
         }
 
         private static String getRemoteEmbeddedZip(String version)
         {
-            return "https://cloud.example/iot/ver"+version+".zip";
+            return "https://" + (Environment.GetEnvironmentVariable("DOMINACLOUD_UPDATE_HOST") ?? "cloud.example") + "/iot/ver"+version+".zip";
         }
 
         private static String getEmbeddebPageFolder()

@@ -9,6 +9,7 @@ namespace System.Runtime.CompilerServices
 					Inherited = false)]
 	internal sealed partial class NullableAttribute : Attribute
 	{
+		public readonly byte[] NullableFlags;
 		public NullableAttribute(byte a)
 		{
 			NullableFlags = new[] { a };

@@ -1,0 +1,10 @@
+// Stand-in for Android.Runtime of Xamarin.Android: handle ownership and the GeneratedEnum attribute.
+using System;
+
+namespace Android.Runtime
+{
+	public enum JniHandleOwnership { DoNotTransfer = 0, TransferLocalRef = 1, TransferGlobalRef = 2 }
+
+	[AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue)]
+	public sealed class GeneratedEnumAttribute : Attribute { }
+}

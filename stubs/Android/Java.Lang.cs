@@ -1,0 +1,39 @@
+// Stand-in for the Java.Lang binding of Xamarin.Android: the base object of every Java-side class, Class and Runnable.
+using System;
+using Android.Runtime;
+
+namespace Java.Lang
+{
+	public class Object : IDisposable
+	{
+		public Object() { }
+		public Object(IntPtr handle, JniHandleOwnership transfer) { }
+		public Class Class => new Class(GetType());
+		public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
+		protected virtual void Dispose(bool disposing) { }
+		public static Object FromArray<T>(T[] value) => new JavaArray<T>(value);
+	}
+
+	public class Class : Object
+	{
+		public Class(Type type) { Type = type; }
+		public Type Type { get; }
+		public string SimpleName => Type.Name;
+		public string Name => Type.FullName;
+		public static Class FromType(Type type) => new Class(type);
+	}
+
+	// A C# array handed over where Java takes an object.
+	public class JavaArray<T> : Object
+	{
+		public JavaArray(T[] items) { Items = items; }
+		public T[] Items { get; }
+	}
+
+	public class Runnable : Object
+	{
+		readonly Action action;
+		public Runnable(Action action) { this.action = action; }
+		public void Run() => action();
+	}
+}
