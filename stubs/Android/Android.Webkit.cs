@@ -11,6 +11,7 @@ using Android.App;
 using Android.Content;
 using Android.OS;
 using Android.Views;
+#pragma warning disable CS0612 // the WebView itself calls the callbacks the app overrides, old ones included
 
 namespace Android.Webkit
 {

@@ -61,7 +61,6 @@ namespace Android.Widget
 			{
 				case "text": Text = value; break;
 				case "hint": Hint = value; break;
-				case "password": if (value == "true") InputType = InputTypes.ClassText | InputTypes.TextVariationPassword; break;
 				case "inputType":
 					InputType = value.Contains("assword") ? InputTypes.ClassText | InputTypes.TextVariationPassword
 						: value.StartsWith("phone") ? InputTypes.ClassPhone : value.StartsWith("number") ? InputTypes.ClassNumber : InputTypes.ClassText;
@@ -179,7 +178,7 @@ namespace Android.Widget
 
 		public override void SetAttribute(string name, string value)
 		{
-			if (name == "src" || name == "srcCompat") ImageName = value.Substring(value.IndexOf('/') + 1); else base.SetAttribute(name, value);
+			if (name == "src") ImageName = value.Substring(value.IndexOf('/') + 1); else base.SetAttribute(name, value);
 		}
 
 		public override string Describe() => ImageName != null ? Line("image " + ImageName) : BackgroundName != null ? Line("image " + BackgroundName) : Line(null);
@@ -200,7 +199,8 @@ namespace Android.Widget
 	{
 		int progress, max = 100;
 		public ProgressBar(Context context) : base(context) { }
-		public bool Indeterminate { get; set; }
+		// The plain style is a spinning wheel; the horizontal style shows the progress.
+		public bool Indeterminate { get; set; } = true;
 		public int Max { get => max; set { max = Math.Max(0, value); Progress = progress; } }
 		public int Progress { get => progress; set => progress = Math.Clamp(value, 0, max); }
 		public Android.Graphics.Drawables.Drawable ProgressDrawable { get; set; } = new Android.Graphics.Drawables.Drawable("progress_horizontal");
@@ -209,9 +209,9 @@ namespace Android.Widget
 		{
 			switch (name)
 			{
+				case "style": Indeterminate = !value.Contains("Horizontal"); break;
 				case "max": Max = int.Parse(value); break;
 				case "progress": Progress = int.Parse(value); break;
-				case "indeterminate": Indeterminate = value == "true"; break;
 				default: base.SetAttribute(name, value); break;
 			}
 		}

@@ -42,6 +42,8 @@ namespace Android.App
 			stack.Clear(); Dialogs.Clear(); notes.Clear(); external = null; Focused = null;
 			Android.Content.Res.Resources.System = new Android.Content.Res.Resources();
 			LoadResources(typeof(TApp).Assembly);
+			// The app's data folder exists from installation on.
+			Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify));
 			thread = new Thread(Loop) { IsBackground = true, Name = "main" };
 			thread.Start(generation);
 			Ui(() =>
@@ -228,7 +230,14 @@ namespace Android.App
 
 		internal static void Note(string line) { lock (notes) notes.Add(line); }
 		public static void Toast(string text) => Note("toast: " + text);
-		static void ShowExternal(string what) => external = what;
+		// Another app's screen (browser, system settings, chooser) comes over the activity until `back`.
+		static void ShowExternal(string what)
+		{
+			var top = CurrentActivity;
+			if (top != null && top.Resumed) top.PerformPause();
+			if (top != null && top.Started) top.PerformStop();
+			external = what;
+		}
 
 		// ---- Activities ----
 		internal static void Launch(Intent intent, Activity caller, int requestCode)
@@ -241,12 +250,13 @@ namespace Android.App
 				externalResult = (caller, requestCode);
 				return;
 			}
-			var top = CurrentActivity;
+			var top = stack.LastOrDefault();
 			var attr = type.GetCustomAttribute<ActivityAttribute>();
 			var existing = attr?.LaunchMode == Android.Content.PM.LaunchMode.SingleTask ? stack.FirstOrDefault(a => a.GetType() == type && !a.IsFinishing) : null;
 			if (existing != null)
 			{
 				foreach (var a in stack.Skip(stack.IndexOf(existing) + 1).Reverse().ToArray()) Remove(a, false);
+				if (existing.Resumed) existing.PerformPause();
 				existing.PerformResume();
 				return;
 			}
@@ -259,9 +269,9 @@ namespace Android.App
 			activity.PerformCreate();
 			if (activity.IsFinishing) return;
 			activity.PerformResume();
-			if (top != null && !top.IsFinishing)
+			if (top != null)
 			{
-				top.PerformStop();
+				if (top.Started) top.PerformStop();
 				if (top.GetType().GetCustomAttribute<ActivityAttribute>()?.NoHistory == true) Remove(top, false);
 			}
 		}
@@ -296,6 +306,7 @@ namespace Android.App
 				external = null;
 				if (externalResult.caller != null && externalResult.code >= 0) externalResult.caller.DeliverResult(externalResult.code, Result.Canceled, null);
 				externalResult = default;
+				CurrentActivity?.PerformResume();
 				return;
 			}
 			CurrentActivity?.OnBackPressed();
@@ -338,15 +349,16 @@ namespace Android.App
 				Ui(() =>
 				{
 					var top = CurrentActivity;
-					if (top == null) sb.AppendLine("(home screen)");
+					if (external != null) sb.AppendLine("[" + external + "]");
+					else if (top == null) sb.AppendLine("(home screen)");
 					else
 					{
 						sb.AppendLine("== " + top.GetType().Name + " ==");
 						top.ContentView?.Print(sb, 1, null);
 					}
-					foreach (var d in Dialogs.Where(d => d.Owner == top || !(d.Owner is Activity)))
-						d.Print(sb);
-					if (external != null) sb.AppendLine("[" + external + "]");
+					if (external == null)
+						foreach (var d in Dialogs.Where(d => d.Owner == top || !(d.Owner is Activity)))
+							d.Print(sb);
 				});
 			}
 			catch (Exception e) { sb.AppendLine("! " + e.Message); }

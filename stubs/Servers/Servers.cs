@@ -69,6 +69,7 @@ namespace StandInServers
             var cert = Certificate(dir, s);
             s.Env["DOMINACLOUD_CLOUD_HOST"] = s.CloudHost;
             s.Env["DOMINACLOUD_UPDATE_HOST"] = s.UpdateHost;
+            s.Env["DOMINACLOUD_COOKIE_DOMAIN"] = "127.0.0.1";
             s.Env["SSL_CERT_FILE"] = s.BundleFile;
             var seed = JsonDocument.Parse(File.ReadAllText(seedPath)).RootElement;
             State = new State(seed, offset);

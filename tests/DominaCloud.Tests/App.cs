@@ -1,0 +1,58 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using Android.App;
+using DominaCloud;
+using StandInServers;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DominaCloud.Tests
+{
+	// Runs the app as the example does: the stand-in servers, then MainApplication and SplashActivity
+	// on the stand-in device, driven by touch commands; each start gets a data folder of its own.
+	public static class App
+	{
+		public static Settings Servers { get; private set; }
+		public static string Home { get; private set; }
+
+		public static void StartServers()
+		{
+			if (Servers != null)
+				StandInServers.Servers.Stop();
+			Servers = StandInServers.Servers.Start(offset: int.Parse(Environment.GetEnvironmentVariable("SERVERS_OFFSET") ?? "3000"), dir: Path.Combine(Path.GetTempPath(), "dominacloud-tests"));
+		}
+
+		// A fresh phone (new data folder and device settings) with the app started on it.
+		public static string Start(params string[] deviceSettings)
+		{
+			if (Servers == null)
+				StartServers();
+			foreach (var name in new[] { "ANDROID_WIFI", "ANDROID_SSID", "ANDROID_WIFI_SCAN", "ANDROID_ONLINE", "ANDROID_DENY", "ANDROID_LOCALE" })
+				Environment.SetEnvironmentVariable(name, null);
+			foreach (var setting in deviceSettings)
+				Environment.SetEnvironmentVariable(setting.Split('=')[0], setting.Substring(setting.IndexOf('=') + 1));
+			Home = Directory.CreateTempSubdirectory("dominacloud-home").FullName;
+			Environment.SetEnvironmentVariable("HOME", Home);
+			return Restart();
+		}
+
+		// Starts the app again on the same phone.
+		public static string Restart()
+		{
+			Device.Start<MainApplication, SplashActivity>();
+			return Do("waitfor TabbedActivity");
+		}
+
+		public static string Do(string command) => Device.Execute(command);
+
+		public static string Data(string file) => File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), file));
+
+		public static string Control(string path)
+		{
+			using (var http = new HttpClient())
+				return http.PostAsync(Servers.ControlUrl + path, null).Result.Content.ReadAsStringAsync().Result;
+		}
+	}
+}
