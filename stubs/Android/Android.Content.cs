@@ -14,9 +14,7 @@ namespace Android.Content
 	public class Context : Java.Lang.Object
 	{
 		public const string ActivityService = "activity", ConnectivityService = "connectivity", InputMethodService = "input_method",
-			LayoutInflaterService = "layout_inflater", LocationService = "location", NotificationService = "notification", WifiService = "wifi";
-		public Context() { }
-		public Context(IntPtr handle, JniHandleOwnership transfer) { }
+			LocationService = "location", NotificationService = "notification", WifiService = "wifi";
 		public virtual Res.Resources Resources => Res.Resources.System;
 		public virtual Context ApplicationContext => Application.Context;
 		public virtual string PackageName => Device.PackageName;
@@ -35,6 +33,7 @@ namespace Android.Content
 	{
 		public ContextWrapper() { }
 		public ContextWrapper(Context baseContext) { BaseContext = baseContext; }
+		// The handle a Java-side object would wrap: the device has none to hand over.
 		public ContextWrapper(IntPtr handle, JniHandleOwnership transfer) { }
 		public Context BaseContext { get; }
 	}

@@ -418,7 +418,6 @@ namespace Android.App
 		{
 			switch (name)
 			{
-				case Context.LayoutInflaterService: return LayoutInflater.From(CurrentActivity ?? Application.Context);
 				case Context.InputMethodService: return new Android.Views.InputMethods.InputMethodManager();
 				case Context.ActivityService: return new ActivityManager();
 				default: return DeviceSettings.SystemService(name);

@@ -68,14 +68,7 @@ namespace Android.Gms.Tasks
 	}
 }
 
-namespace Android.Gms.Extensions
-{
-	public static class TasksExtensions
-	{
-		public static System.Threading.Tasks.Task<Java.Lang.Object> AsAsync(this Tasks.Task task) =>
-			task.IsSuccessful ? System.Threading.Tasks.Task.FromResult(task.Result) : System.Threading.Tasks.Task.FromException<Java.Lang.Object>(task.Exception);
-	}
-}
+namespace Android.Gms.Extensions { static class Namespace { } }
 
 namespace Android.Gms.Location
 {

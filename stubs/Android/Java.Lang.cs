@@ -1,15 +1,12 @@
 // Stand-in for the Java.Lang binding of Xamarin.Android: the base object of every Java-side class, Class and Runnable.
 using System;
-using Android.Runtime;
 
 namespace Java.Lang
 {
 	public class Object : IDisposable
 	{
-		public Object() { }
-		public Object(IntPtr handle, JniHandleOwnership transfer) { }
 		public Class Class => new Class(GetType());
-		public void Dispose() { Dispose(true); GC.SuppressFinalize(this); }
+		public void Dispose() => Dispose(true);
 		protected virtual void Dispose(bool disposing) { }
 		public static Object FromArray<T>(T[] value) => new JavaArray<T>(value);
 	}
@@ -19,7 +16,6 @@ namespace Java.Lang
 		public Class(Type type) { Type = type; }
 		public Type Type { get; }
 		public string SimpleName => Type.Name;
-		public string Name => Type.FullName;
 		public static Class FromType(Type type) => new Class(type);
 	}
 

@@ -93,54 +93,9 @@ namespace Java.Util.Jar
 	public class Attributes : Dictionary<string, string> { }
 }
 
-namespace Java.Net
-{
-	public static class URLEncoder
-	{
-		public static string Encode(string s, string enc) => System.Net.WebUtility.UrlEncode(s);
-	}
-}
-
-namespace Java.Interop
-{
-	public static class JavaObjectExtensions
-	{
-		public static T JavaCast<T>(this Java.Lang.Object instance) where T : class => instance as T;
-	}
-}
-
-namespace Java.Security
-{
-	public class MessageDigest : Java.Lang.Object
-	{
-		readonly System.Security.Cryptography.HashAlgorithmName name;
-		MessageDigest(string algorithm) { name = new System.Security.Cryptography.HashAlgorithmName(algorithm.Replace("-", "").ToUpperInvariant()); }
-		public static MessageDigest GetInstance(string algorithm) => new MessageDigest(algorithm);
-		public byte[] Digest(byte[] input) => System.Security.Cryptography.CryptographicOperations.HashData(name, input);
-	}
-}
-
-namespace Javax.Crypto.Spec
-{
-	public class SecretKeySpec : Java.Lang.Object
-	{
-		public SecretKeySpec(byte[] key, string algorithm) { Key = (byte[])key.Clone(); Algorithm = algorithm; }
-		public byte[] Key { get; }
-		public string Algorithm { get; }
-	}
-}
-
-namespace Javax.Crypto
-{
-	// HMAC over a SecretKeySpec ("HmacSHA256", ...).
-	public class Mac : Java.Lang.Object
-	{
-		readonly string algorithm;
-		byte[] key;
-		Mac(string algorithm) { this.algorithm = algorithm; }
-		public static Mac GetInstance(string algorithm) => new Mac(algorithm);
-		public void Init(Spec.SecretKeySpec key) => this.key = key.Key;
-		public byte[] DoFinal(byte[] input) => System.Security.Cryptography.CryptographicOperations.HmacData(
-			new System.Security.Cryptography.HashAlgorithmName(algorithm.Substring(4).ToUpperInvariant()), key, input);
-	}
-}
+// Namespaces the app imports without using a member of them.
+namespace Java.Net { static class Namespace { } }
+namespace Java.Interop { static class Namespace { } }
+namespace Java.Security { static class Namespace { } }
+namespace Javax.Crypto { static class Namespace { } }
+namespace Javax.Crypto.Spec { static class Namespace { } }
