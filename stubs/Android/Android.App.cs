@@ -1,4 +1,4 @@
-// Stand-in for Android.App of Xamarin.Android: activities and the application with their lifecycle, framework fragments, dialogs, notifications.
+// Stand-in for Android.App of Xamarin.Android: activities and the application with their lifecycle, framework fragments, dialogs.
 using System;
 using System.Collections.Generic;
 using System.Linq;

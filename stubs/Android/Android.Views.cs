@@ -115,7 +115,7 @@ namespace Android.Views
 			if (this is ViewGroup group)
 			{
 				int d = line != null || prefix != null ? depth + 1 : depth;
-				for (int i = 0; i < group.ChildCount; i++)
+				for (int i = group.ChildCount - group.Shown.Count(); i < group.ChildCount; i++)
 					group.GetChildAt(i).Print(screen, d, group.NumbersRows ? "[" + i + "] " : null);
 			}
 		}
@@ -129,6 +129,8 @@ namespace Android.Views
 		readonly List<View> children = new List<View>();
 		public ViewGroup(Context context) : base(context) { }
 		internal IEnumerable<View> Children => children;
+		// The children a person sees: all, unless a later one covers the earlier ones.
+		protected internal virtual IEnumerable<View> Shown => children;
 		public int ChildCount => children.Count;
 		// An empty layout shows nothing.
 		public override string Describe() => children.Count == 0 ? null : base.Describe();

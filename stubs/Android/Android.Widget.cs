@@ -243,6 +243,16 @@ namespace Android.Widget
 	public class FrameLayout : ViewGroup
 	{
 		public FrameLayout(Context context) : base(context) { }
+		// Children are stacked: a later frame holding views covers the ones below it.
+		protected internal override IEnumerable<View> Shown
+		{
+			get
+			{
+				var all = Children.ToList();
+				int top = all.FindLastIndex(v => v is FrameLayout f && f.Visibility == ViewStates.Visible && f.ChildCount > 0);
+				return all.Skip(Math.Max(top, 0));
+			}
+		}
 	}
 
 	public class RelativeLayout : ViewGroup

@@ -24,7 +24,6 @@ namespace Android.App
 		static readonly List<string> notes = new List<string>();
 		static string external;
 		static (Activity caller, int code) externalResult;
-		static Type resourceClass;
 		static readonly Dictionary<string, Dictionary<string, int>> ids = new Dictionary<string, Dictionary<string, int>>();
 		static readonly Dictionary<string, Dictionary<int, string>> names = new Dictionary<string, Dictionary<int, string>>();
 
@@ -204,6 +203,7 @@ namespace Android.App
 		static void Ui(Action action)
 		{
 			if (IsUiThread) { action(); return; }
+			if (thread == null) throw new InvalidOperationException("the app is not running");
 			Exception error = null;
 			using var done = new ManualResetEventSlim();
 			Post(() => { try { action(); } catch (Exception e) { error = e; } finally { done.Set(); } });
@@ -326,8 +326,8 @@ namespace Android.App
 			if (root == null || root.Visibility != ViewStates.Visible) yield break;
 			yield return root;
 			if (root is ViewGroup g)
-				for (int i = 0; i < g.ChildCount; i++)
-					foreach (var v in ShownViews(g.GetChildAt(i))) yield return v;
+				foreach (var child in g.Shown)
+					foreach (var v in ShownViews(child)) yield return v;
 		}
 
 		// A view on the screen by its id name, else by its class name, else by its quoted text; `index` picks among several.
@@ -343,6 +343,7 @@ namespace Android.App
 
 		public static string Screen()
 		{
+			if (thread == null) return "(app closed)";
 			var sb = new StringBuilder();
 			try
 			{
@@ -370,7 +371,7 @@ namespace Android.App
 		static void LoadResources(Assembly app)
 		{
 			ids.Clear(); names.Clear();
-			resourceClass = app.GetTypes().FirstOrDefault(t => t.Name == "Resource" && t.DeclaringType == null);
+			var resourceClass = app.GetTypes().FirstOrDefault(t => t.Name == "Resource" && t.DeclaringType == null);
 			foreach (var holder in new[] { typeof(Android.Resource), resourceClass })
 				foreach (var nested in holder?.GetNestedTypes() ?? Type.EmptyTypes)
 				{

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Net.Http;
 using Android.App;
 using DominaCloud;
@@ -41,8 +43,22 @@ namespace DominaCloud.Tests
 		// Starts the app again on the same phone.
 		public static string Restart()
 		{
+			Device.Stop();
+			NewProcess();
 			Device.Start<MainApplication, SplashActivity>();
 			return Do("waitfor TabbedActivity");
+		}
+
+		// Android runs each start in a new process: the app's static state (settings, file paths, cached tabs) starts over.
+		static void NewProcess()
+		{
+			if (Application.Context == null) return;
+			foreach (var type in typeof(MainApplication).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
+			{
+				foreach (var f in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsLiteral && !f.IsInitOnly))
+					f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
+				type.TypeInitializer?.Invoke(null, null);
+			}
 		}
 
 		public static string Do(string command) => Device.Execute(command);
