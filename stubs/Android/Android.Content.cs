@@ -142,7 +142,8 @@ namespace Android.Content.Res
 			throw new NotFoundException("String resource " + name);
 		}
 
-		static string Unescape(string s) => s.Replace("\\'", "'").Replace("\\\"", "\"").Replace("\\n", "\n").Trim('"');
+		static string Unescape(string s) => global::System.Text.RegularExpressions.Regex.Replace(s.Replace("\\'", "'").Replace("\\\"", "\"").Replace("\\n", "\n").Trim('"'),
+			@"\\u([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
 
 		public Android.Graphics.Drawables.Drawable GetDrawable(int id) => new Android.Graphics.Drawables.Drawable(Device.ResourceName(id, "drawable"));
 		public int GetIdentifier(string name, string type, string package) => Device.ResourceId(type, name);

@@ -148,7 +148,16 @@ namespace Android.Webkit
 			}
 		}
 
-		public override string Describe() => Line(Quote(Url) + (Title != null ? " title " + Quote(Title) : "") + (Loading ? " loading" : ""));
+		public override string Describe() => Line(Quote(Url) + (Title != null ? " title " + Quote(Title) : "") + (Loading ? " loading" : "") + (Text() is string t && t != "" ? " text " + Quote(t) : ""));
+
+		// What the page shows: its body's text, without markup.
+		string Text()
+		{
+			if (Html == null) return null;
+			var body = Regex.Replace(Regex.Replace(Html, "(?s)<head.*?</head>|<script.*?</script>|<style.*?</style>", "", RegexOptions.IgnoreCase), "<[^>]*>", " ");
+			var text = Regex.Replace(WebUtility.HtmlDecode(body), @"\s+", " ").Trim();
+			return text.Length > 160 ? text.Substring(0, 160) + "..." : text;
+		}
 
 		class Request : Java.Lang.Object, IWebResourceRequest
 		{

@@ -103,7 +103,7 @@ namespace Android.App
 				case "wait": Thread.Sleep((int)(double.Parse(Arg(1), System.Globalization.CultureInfo.InvariantCulture) * 1000)); break;
 				case "waitfor":
 					var until = DateTime.Now.AddSeconds(words.Count > 2 ? int.Parse(words[2]) : 20);
-					while (!Screen().Contains(Arg(1)))
+					while (!Screen(true).Contains(Arg(1)))
 					{
 						if (DateTime.Now > until) throw new TimeoutException("\"" + Arg(1) + "\" did not appear");
 						Thread.Sleep(100);
@@ -208,7 +208,7 @@ namespace Android.App
 			using var done = new ManualResetEventSlim();
 			Post(() => { try { action(); } catch (Exception e) { error = e; } finally { done.Set(); } });
 			if (!done.Wait(60000)) throw new TimeoutException("the UI thread is busy");
-			if (error != null) throw error;
+			if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
 		}
 
 		// Waits until the UI thread has nothing left to do and nothing new was posted for a short while.
@@ -341,7 +341,8 @@ namespace Android.App
 				?? throw new InvalidOperationException("no " + name + (index > 0 ? " " + index : "") + " on the screen");
 		}
 
-		public static string Screen()
+		// The screen and the notes (toasts, crashes) since the last one; waiting for text keeps the notes for the next screen.
+		public static string Screen(bool keepNotes = false)
 		{
 			if (thread == null) return "(app closed)";
 			var sb = new StringBuilder();
@@ -363,7 +364,7 @@ namespace Android.App
 				});
 			}
 			catch (Exception e) { sb.AppendLine("! " + e.Message); }
-			lock (notes) { foreach (var n in notes) sb.AppendLine(n); notes.Clear(); }
+			lock (notes) { foreach (var n in notes) sb.AppendLine(n); if (!keepNotes) notes.Clear(); }
 			return sb.ToString().TrimEnd();
 		}
 

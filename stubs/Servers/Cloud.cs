@@ -176,7 +176,8 @@ namespace StandInServers
         {
             var u = Auth(q);
             if (u == null) return Refused;
-            if (string.IsNullOrEmpty(q.G("mac")) || string.IsNullOrEmpty(q.G("meshId"))) return Ok(new { result = "KO" });
+            // A plant saved from a search or by address has no mesh data yet: the router's MAC is enough.
+            if (string.IsNullOrEmpty(q.G("mac"))) return Ok(new { result = "KO" });
             var m = S.Mesh.FirstOrDefault(x => string.Equals(x.RnMac, q.G("mac"), StringComparison.OrdinalIgnoreCase));
             if (m != null && m.Owner != u.Email && Visible(u, m.RnMac) == null) return Ok(new { result = "KO" });
             if (m == null) S.Mesh.Add(m = new Mesh { RnMac = q.G("mac"), Owner = u.Email });
@@ -228,6 +229,7 @@ namespace StandInServers
                 req.Content = new StreamContent(ctx.Request.Body);
                 if (ctx.Request.ContentType != null) req.Content.Headers.TryAddWithoutValidation("Content-Type", ctx.Request.ContentType);
             }
+            req.Headers.Via.Add(new System.Net.Http.Headers.ViaHeaderValue("1.1", "ave-cloud"));
             var cookies = string.Join("; ", ctx.Request.Cookies.Where(c => c.Key != "systemId").Select(c => c.Key + "=" + c.Value));
             if (cookies != "") req.Headers.Add("Cookie", cookies);
             HttpResponseMessage res;

@@ -21,6 +21,8 @@ namespace StandInServers
                 Plant p;
                 lock (s) p = s.Controllers.FirstOrDefault(x => x.Controller.Port + s.Offset == ctx.Connection.LocalPort);
                 var c = p.Controller;
+                // Off the phone's LAN the controller is reached only through the cloud relay, which marks its requests with Via.
+                if (!p.Lan && !ctx.Request.Headers.ContainsKey("Via")) { ctx.Abort(); return; }
                 string E(string x) => WebUtility.HtmlEncode(x);
                 Task Page(int status, string body)
                 {

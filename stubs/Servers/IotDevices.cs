@@ -187,12 +187,13 @@ namespace StandInServers
                         break;
                     }
                     d = A(1) == "AP" ? p.Hotspot : A(1) == "RN" ? p.Role("RN") : null;
-                    replies.Add(Frame("VERIFY_PRESENCE_OF", A(1) == "AP" && p.Router ? "RC" : A(1), d != null, d?.Mac ?? "", p.Address));
+                    // the hotspot of a configured plant (router wizard) answers as temporary RC
+                    replies.Add(Frame("VERIFY_PRESENCE_OF", A(1) == "AP" && p.Configured ? "RC" : A(1), d != null, d?.Mac ?? "", p.Address));
                     break;
                 case "GET_DEVICE_LIST":
                     replies.Add(Frame("DEVICE_LIST", "START"));
                     foreach (var x in p.Devices)
-                        replies.Add(Frame("DEVICE_LIST", "UPDATE", x == p.Hotspot && p.Router ? "RC" : x.Role, x.Name, x.Address, x.Mac, x.DevType, x.Uabc, x.Uid, x.Alive, x.Fw));
+                        replies.Add(Frame("DEVICE_LIST", "UPDATE", x == p.Hotspot && p.Configured ? "RC" : x.Role, x.Name, x.Address, x.Mac, x.DevType, x.Uabc, x.Uid, x.Alive, x.Fw));
                     replies.Add(Frame("DEVICE_LIST", "END"));
                     break;
                 case "CONFIRM_DEVICE": // role mac ssid pwd meshId name address uid

@@ -175,6 +175,7 @@ namespace StandInServers
             app.MapPost("/control/notify", (string email, string text) => Do(() => State.Notify(email, text)));
             app.MapPost("/control/activate", (string email) => Do(() => State.Activate(email)));
             app.MapPost("/control/online", (string code, string on) => Do(() => State.SetOnline(code, on)));
+            app.MapPost("/control/lan", (string code, string on) => Do(() => State.SetOnline(code, on, true)));
             app.MapPost("/control/bind", (string code, string password, string mac, string ip) => Do(() => State.Bind(code, password, mac, ip)));
             app.MapPost("/control/webui", (string version) => Do(() => State.PublishWebUi(version)));
             app.MapGet("/control/state", () => { lock (State) return Results.Text(State.Dump(), "application/json"); });

@@ -24,7 +24,7 @@ namespace StandInServers
     {
         public string Code, Name, Mac = "", Ip, Lat, Lon, Password, Master;
         public int Type;
-        public bool Online = true;
+        public bool Online = true, Lan = true;
         public ControllerInfo Controller;
         public List<Member> Members = new List<Member>();
     }
@@ -77,11 +77,13 @@ namespace StandInServers
             return null;
         }
 
-        public string SetOnline(string code, string on)
+        // online: the plant's link to the cloud; lan: whether the phone reaches the controller directly.
+        public string SetOnline(string code, string on, bool lan = false)
         {
             var p = FindPlant(code);
             if (p == null) return "unknown plant";
-            p.Online = on == "1" || on == "true" || on == "on";
+            var v = on == "1" || on == "true" || on == "on";
+            if (lan) p.Lan = v; else p.Online = v;
             return null;
         }
 

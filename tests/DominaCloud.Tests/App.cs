@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Net.Http;
 using Android.App;
 using DominaCloud;
@@ -18,6 +19,7 @@ namespace DominaCloud.Tests
 	{
 		public static Settings Servers { get; private set; }
 		public static string Home { get; private set; }
+		public static string FirstScreen { get; private set; }
 
 		public static void StartServers()
 		{
@@ -46,6 +48,7 @@ namespace DominaCloud.Tests
 			Device.Stop();
 			NewProcess();
 			Device.Start<MainApplication, SplashActivity>();
+			FirstScreen = Device.Screen();
 			return Do("waitfor TabbedActivity");
 		}
 
@@ -53,11 +56,18 @@ namespace DominaCloud.Tests
 		static void NewProcess()
 		{
 			if (Application.Context == null) return;
+			Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify));
 			foreach (var type in typeof(MainApplication).Assembly.GetTypes().Where(t => !t.ContainsGenericParameters))
 			{
 				foreach (var f in type.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsLiteral && !f.IsInitOnly))
 					f.SetValue(null, f.FieldType.IsValueType ? Activator.CreateInstance(f.FieldType) : null);
-				type.TypeInitializer?.Invoke(null, null);
+				if (type.TypeInitializer == null) continue;
+				// Reflection runs a type initializer once only; a call from emitted code runs it again.
+				var init = new DynamicMethod("init", null, Type.EmptyTypes, type.Module, true);
+				var il = init.GetILGenerator();
+				il.Emit(OpCodes.Call, type.TypeInitializer);
+				il.Emit(OpCodes.Ret);
+				init.Invoke(null, null);
 			}
 		}
 

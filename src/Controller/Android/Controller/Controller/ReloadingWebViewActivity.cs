@@ -153,7 +153,8 @@ namespace DominaCloud
                 cm.RemoveSessionCookie();
                 foreach (KeyValuePair<KeyValuePair<string, string>, KeyValuePair<string, string>> cookie in cookiesArray)
                 {
-                    cm.SetCookie("https://portal.example", cookie.Value.Key + "=" + cookie.Value.Value + "; Domain=portal.example; SameSite=None; Secure");  
+                    string portal = System.Environment.GetEnvironmentVariable("DOMINACLOUD_COOKIE_DOMAIN") ?? "portal.example";
+                    cm.SetCookie("https://" + portal, cookie.Value.Key + "=" + cookie.Value.Value + "; Domain=" + portal + "; SameSite=None; Secure");  
                 }
                 CookieSyncManager.Instance.Sync();
             }            

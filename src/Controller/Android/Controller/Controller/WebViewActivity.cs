@@ -151,7 +151,7 @@ namespace DominaCloud
                 {
                     if (url.Contains(GlobalValues.connectionHost))
                     {
-                        cm.SetCookie("https://" + GlobalValues.connectionHost, cookie.Value.Key + "=" + cookie.Value.Value + "; Domain=portal.example");
+                        cm.SetCookie("https://" + GlobalValues.connectionHost, cookie.Value.Key + "=" + cookie.Value.Value + "; Domain=" + (System.Environment.GetEnvironmentVariable("DOMINACLOUD_COOKIE_DOMAIN") ?? "portal.example"));
                     }
                     else
                     {
