@@ -162,6 +162,7 @@ namespace StandInServers
                         received.RemoveRange(0, end + 1);
                         List<byte[]> replies;
                         lock (Gate) replies = Handle(p, frame.Split(US));
+                        if (replies.Count > 0) Thread.Sleep(50); // a device answers after its own work, never at once
                         foreach (var r in replies) stream.Write(r, 0, r.Length);
                     }
                 }

@@ -47,7 +47,8 @@ namespace DominaCloud.Tests
 		static string PlantsTab()
 		{
 			Do("tab 1");
-			return Do("tab 0");
+			Do("tab 0");
+			return Do("waitfor btnSettings 10");
 		}
 
 		// Saves the plant answering at that address from the Wi-Fi tab, then back on the plants tab.
@@ -184,8 +185,8 @@ namespace DominaCloud.Tests
 
 				// A single factory device has no root node: two tries, then "not found".
 				SetHotspot("127.0.0.6");
-				PlantsTab();
-				OpenWizard();
+				Do("back");
+				Do("row tabellarigheController 2");
 				VerifyAccessPoint();
 				Do("tap btnNext");
 				Do("tap btnOtherDevice");
@@ -199,8 +200,8 @@ namespace DominaCloud.Tests
 		public void PlantFoundOnTheLanIsOwnedAddressedLinkedToTheCloudAndRenamed()
 		{
 			var email = "wizard" + Guid.NewGuid().ToString("N").Substring(0, 6) + "@example.com";
-			lock (Servers.State) { Servers.State.Register("Wizard", email, "wizard12"); Servers.State.Activate(email); }
 			App.Start();
+			lock (Servers.State) { Servers.State.Register("Wizard", email, "wizard12"); Servers.State.Activate(email); }
 			Do("tab 3");
 			Do("type txtUsername " + email);
 			Do("type txtPassword wizard12");
@@ -268,7 +269,8 @@ namespace DominaCloud.Tests
 				}
 				Shows("\"plantCode\":\"" + code + "\"", IotPlants());
 				Do("tap result_plan_btn_save");
-				Shows("cloud_disconnected", PlantsTab());
+				PlantsTab();
+				Shows("\"Garage\"", Do("waitfor cloud_disconnected 10"));
 
 				// Rename: at most 14 characters; the plant and the cloud take the new name.
 				Do("tap btnSettings");

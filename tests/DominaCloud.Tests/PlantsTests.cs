@@ -41,14 +41,14 @@ namespace DominaCloud.Tests
 
 		static void Lan(string code, bool on) => Assert.Equal("OK\n", App.Control($"/lan?code={code}&on={(on ? 1 : 0)}"));
 
-		static string LogIn()
+		static string LogIn(string email = "mario.rossi@example.com", string password = "casa1234", string plant = "Villa Mare")
 		{
 			Do("tab 3");
-			Do("type txtUsername mario.rossi@example.com");
-			Do("type txtPassword casa1234");
+			Do("type txtUsername " + email);
+			Do("type txtPassword " + password);
 			Shows("semaphoreGREEN", Do("tap btnLogin"));
 			Do("tab 0");
-			return Do("waitfor \"Villa Mare\"");
+			return Do($"waitfor \"{plant}\"");
 		}
 
 		// Fills the controller login form that is on the screen and waits for the plant's page.
@@ -66,6 +66,20 @@ namespace DominaCloud.Tests
 			Do("tap " + button);
 			Do($"type EditText \"{address}\"");
 			return Do("dialog Confirm");
+		}
+
+		static string Row(string screen, string plant)
+		{
+			var parts = screen.Split($"txtName \"{plant}\"");
+			return parts.Length > 1 ? parts[1].Split("LinearLayout#cell")[0] : "";
+		}
+
+		// The list once the plant's row shows its star (the list reloads when the tab screen comes back).
+		static string ListWithStar(string plant)
+		{
+			string screen = null;
+			WaitUntil(() => Row(screen = Do("screen"), plant).Contains("btnFavourite"), plant + "'s star");
+			return screen;
 		}
 
 		// Index, among the stars shown, of the plant's star.
@@ -109,8 +123,8 @@ namespace DominaCloud.Tests
 		{
 			App.Start("ANDROID_ONLINE=off");
 			var screen = Do("tab 0");
-			Shows(S(Resource.String.avm_err_devoffline), screen);
-			Shows("no rows", screen);
+			Toast(Resource.String.avm_err_devoffline, screen);
+			Shows("no rows", Do("screen"));
 		}
 
 		[Fact]
@@ -159,18 +173,20 @@ namespace DominaCloud.Tests
 			Lan("100105", false);
 			try { Toast(Resource.String.deviceNotOnline, Do("tap \"Allarme Casa\"")); }
 			finally { Lan("100105", true); }
-			// A controller kept on the phone only (added by its address) whose unit was then replaced.
-			ByAddress("button_domotica", Address("Casa Anna"));
+			// A controller kept on the phone only (added by its address, not in the account) whose unit was then replaced.
+			App.Start();
+			LogIn("anna.bianchi@example.com", "anna1234", "Casa Anna");
+			ByAddress("button_domotica", Address("Villa Mare"));
 			Do("waitfor LoginActivity");
 			Do("check saveswitch on");
-			Do("type namedevice \"Casa Anna LAN\"");
-			Login("admin", "anna-wbs");
+			Do("type namedevice \"Villa LAN\"");
+			Login("admin", "ts01pass");
 			Do("back");
 			Do("tab 0");
-			Do("waitfor \"Casa Anna LAN\"");
-			Assert.Equal("OK\n", App.Control("/bind?code=100106&password=anna5678&mac=00:0E:C4:10:09:99"));
-			try { Toast(Resource.String.wrongdeviceaddresses, Do("tap \"Casa Anna LAN\"")); }
-			finally { App.Control("/bind?code=100106&password=anna5678&mac=00:0E:C4:10:01:06"); }
+			Do("waitfor \"Villa LAN\"");
+			Assert.Equal("OK\n", App.Control("/bind?code=100101&password=villa123&mac=00:0E:C4:10:09:99"));
+			try { Toast(Resource.String.wrongdeviceaddresses, Do("tap \"Villa LAN\"")); }
+			finally { App.Control("/bind?code=100101&password=villa123&mac=00:0E:C4:10:01:01"); }
 		}
 
 		[Fact]
@@ -199,14 +215,14 @@ namespace DominaCloud.Tests
 			LogIn();
 			Do("tap \"Casa Milano\"");
 			Login("admin", "wbs12345");
-			var list = Do("back");
-			var screen = Do("tap btnFavourite " + Star(list, "Casa Milano"));
+			Do("back");
+			var screen = Do("tap btnFavourite " + Star(ListWithStar("Casa Milano"), "Casa Milano"));
 			Shows(S(Resource.String.favourite_add), screen);
-			Assert.Contains("new_favorite_added", screen.Split("txtName \"Casa Milano\"")[1].Split("LinearLayout#cell")[0]);
+			Assert.Contains("new_favorite_added", Row(screen, "Casa Milano"));
 			App.Restart();
 			Shows("Logged in as admin", Do("waitfor \"Logged in as admin\""));
-			list = Do("back");
-			Shows(S(Resource.String.favourite_del), Do("tap btnFavourite " + Star(list, "Casa Milano")));
+			Do("back");
+			Shows(S(Resource.String.favourite_del), Do("tap btnFavourite " + Star(ListWithStar("Casa Milano"), "Casa Milano")));
 			App.Restart();
 			Thread.Sleep(3000);
 			Shows("== TabbedActivity ==", Do("screen"));

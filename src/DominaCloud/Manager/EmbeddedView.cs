@@ -98,9 +98,9 @@ namespace DominaCloud
 
             setPrevEmbedVersion(last_version);
             //cancella eventuale versione precedente
-            if (Directory.Exists(getCurrentFolder(prev_version)) && version != prev_version)
+            if (Directory.Exists(getCurrentFolder(prev_version ?? "0")) && version != prev_version)
             {
-                Directory.Delete(getCurrentFolder(prev_version), true);
+                Directory.Delete(getCurrentFolder(prev_version ?? "0"), true);
             }
         }
 
