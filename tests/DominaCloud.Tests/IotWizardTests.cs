@@ -14,8 +14,9 @@ namespace DominaCloud.Tests
 		static string IotPlants() { using (var http = new HttpClient()) return http.GetStringAsync(App.Servers.ControlUrl + "/iot").Result; }
 		static deviceInfoIOT Saved(string rnMac) => AddressBookManager.GetIOTBook().Single(p => p.RNMac == rnMac);
 
-		// The phone on the Wi-Fi hotspot of the plant at that address; the IoT plants start and end as the seed has them.
-		static void OnHotspot(string address, Action act)
+		// The phone on the Wi-Fi hotspot of the plant at that address; the IoT plants (and the cloud, by cleanUp) start and
+		// end as the seed has them.
+		static void OnHotspot(string address, Action act, Action cleanUp = null)
 		{
 			var hotspot = Environment.GetEnvironmentVariable("AVEIOT_HOTSPOT");
 			App.Control("/iot/reset");
@@ -25,6 +26,7 @@ namespace DominaCloud.Tests
 			{
 				Environment.SetEnvironmentVariable("AVEIOT_HOTSPOT", hotspot);
 				App.Control("/iot/reset");
+				cleanUp?.Invoke();
 			}
 		}
 
@@ -57,7 +59,8 @@ namespace DominaCloud.Tests
 			Do("tab 2");
 			Do("tap button_locale");
 			Do("type EditText " + address);
-			Shows("dialog: New plant", Do("dialog Confirm"));
+			Do("dialog Confirm");
+			Do("waitfor \"dialog: New plant\" 6");
 			Shows("ReloadingWebViewActivity", Do("dialog \"Save and open\""));
 			Do("back");
 			return PlantsTab();
@@ -282,7 +285,7 @@ namespace DominaCloud.Tests
 				lock (Servers.State) Assert.Equal("Box auto", Servers.State.FindPlant(code).Name);
 				Shows("\"name\":\"Box auto\"", IotPlants());
 				Assert.Equal("Box auto", Saved("AC:67:B2:00:00:21").NomeImpianto);
-			});
+			}, () => { lock (Servers.State) { Servers.State.Mesh.RemoveAll(m => m.Owner == email); Servers.State.RemoveUser(Servers.State.FindUser(email)); } });
 		}
 
 		[Fact]
