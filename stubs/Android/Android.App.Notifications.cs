@@ -4,9 +4,9 @@ using System.Collections.Generic;
 
 namespace Android.App
 {
-	public enum NotificationImportance { None = 0, Min = 1, Low = 2, Default = 3, High = 4 }
+	public enum NotificationImportance { High = 4 }
 
-	public enum NotificationVisibility { Secret = -1, Private = 0, Public = 1 }
+	public enum NotificationVisibility { Public = 1 }
 
 	public class NotificationChannel : Java.Lang.Object
 	{

@@ -10,12 +10,11 @@ using Android.Views;
 
 namespace Android.App
 {
-	public enum Result { Canceled = 0, Ok = -1, FirstUser = 1 }
+	public enum Result { Canceled = 0, Ok = -1 }
 
 	public class Application : ContextWrapper
 	{
 		readonly List<IActivityLifecycleCallbacks> callbacks = new List<IActivityLifecycleCallbacks>();
-		public Application() { }
 		public Application(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { }
 		// The running application (the app's own Application class).
 		public static Context Context { get; internal set; }
@@ -67,7 +66,6 @@ namespace Android.App
 		}
 
 		public T FindViewById<T>(int id) where T : View => ContentView?.FindViewById<T>(id);
-		public View FindViewById(int id) => ContentView?.FindViewById(id);
 
 		public void RunOnUiThread(Action action)
 		{
@@ -76,7 +74,6 @@ namespace Android.App
 
 		public override void StartActivity(Intent intent) => Device.Post(() => Device.Launch(intent, this, -1));
 		public void StartActivityForResult(Intent intent, int requestCode) => Device.Post(() => Device.Launch(intent, this, requestCode));
-		public void SetResult(Result resultCode, Intent data = null) { ResultCode = resultCode; ResultData = data; }
 
 		public void Finish()
 		{
@@ -209,7 +206,6 @@ namespace Android.App
 		public Android.Content.Res.Resources Resources => (host ?? throw new InvalidOperationException("Fragment " + GetType().Name + " not attached to a context.")).Resources;
 		public LayoutInflater LayoutInflater => LayoutInflater.From(host);
 		public string GetString(int resId) => Resources.GetString(resId);
-		public string GetString(int resId, params object[] args) => Resources.GetString(resId, args);
 		public void StartActivity(Intent intent) => host.StartActivity(intent);
 
 		public virtual void OnCreate(Bundle savedInstanceState) { }
@@ -333,7 +329,6 @@ namespace Android.App
 		internal FragmentTransaction(FragmentManager manager) { this.manager = manager; }
 		public FragmentTransaction Add(int containerViewId, Fragment fragment, string tag) { ops.Add(("add", containerViewId, fragment, tag)); return this; }
 		public FragmentTransaction Replace(int containerViewId, Fragment fragment) { ops.Add(("replace", containerViewId, fragment, null)); return this; }
-		public FragmentTransaction Remove(Fragment fragment) { ops.Add(("remove", fragment.ContainerId, fragment, null)); return this; }
 		public FragmentTransaction AddToBackStack(string name) { toBackStack = true; return this; }
 		// Transitions are animations; the device shows the end state.
 		public FragmentTransaction SetTransition(int transit) => this;
@@ -397,7 +392,6 @@ namespace Android.App
 		// Positive, negative and neutral buttons (DialogButtonType -1, -2, -3).
 		public void SetButton(string text, EventHandler<DialogClickEventArgs> handler) => buttons[0] = (text, handler);
 		public void SetButton2(string text, EventHandler<DialogClickEventArgs> handler) => buttons[1] = (text, handler);
-		internal void SetButton(int index, string text, EventHandler<DialogClickEventArgs> handler) => buttons[index] = (text, handler);
 
 		internal override void Print(StringBuilder screen)
 		{
@@ -426,7 +420,6 @@ namespace Android.App
 			public Builder SetTitle(int titleId) { dialog.title = dialog.Owner.GetString(titleId); return this; }
 			public Builder SetMessage(string message) { dialog.message = message; return this; }
 			public Builder SetView(View view) { dialog.view = view; return this; }
-			public Builder SetCancelable(bool cancelable) { dialog.SetCancelable(cancelable); return this; }
 			public Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) { dialog.buttons[0] = (text, handler); return this; }
 			public Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) { dialog.buttons[1] = (text, handler); return this; }
 			public AlertDialog Create() => dialog;

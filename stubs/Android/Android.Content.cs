@@ -21,11 +21,9 @@ namespace Android.Content
 		public virtual PM.PackageManager PackageManager => new PM.PackageManager();
 		public Res.AssetManager Assets => new Res.AssetManager();
 		public string GetString(int resId) => Resources.GetString(resId);
-		public string GetString(int resId, params object[] args) => Resources.GetString(resId, args);
 		public virtual Java.Lang.Object GetSystemService(string name) => Device.SystemService(name);
 		public ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode) => FilePreferences.Open(name);
 		public virtual void StartActivity(Intent intent) => Device.Post(() => Device.Launch(intent, null, -1));
-		public void StartActivity(Type activity) => StartActivity(new Intent(this, activity));
 		public virtual void SendBroadcast(Intent intent) => Device.Post(() => Device.Broadcast(this, intent));
 	}
 
@@ -79,15 +77,13 @@ namespace Android.Content
 
 	public class ComponentName : Java.Lang.Object
 	{
-		public ComponentName(string package, string className) { PackageName = package; ClassName = className; }
-		public string PackageName { get; }
 		public string ClassName { get; }
 	}
 }
 
 namespace Android.Content.Res
 {
-	public enum Access { Unknown = 0, Random = 1, Streaming = 2, Buffer = 3 }
+	public enum Access { Streaming = 2 }
 
 	// The app's Assets folder, copied beside the program.
 	public class AssetManager : Java.Lang.Object

@@ -21,7 +21,7 @@ namespace Android.Graphics
 	}
 
 	[System.Flags]
-	public enum PaintFlags { None = 0, UnderlineText = 8 }
+	public enum PaintFlags { UnderlineText = 8 }
 
 	public class Paint : Java.Lang.Object
 	{

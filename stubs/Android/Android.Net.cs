@@ -39,17 +39,10 @@ namespace Android.Net.Wifi
 		public string Ssid { get; }
 	}
 
-	public class WifiInfo : Java.Lang.Object
-	{
-		// As Android reports it: the name in quotes, or "<unknown ssid>" when not joined to a network.
-		public string SSID => DeviceSettings.OnWifi ? "\"" + DeviceSettings.Ssid + "\"" : "<unknown ssid>";
-	}
-
 	public class WifiManager : Java.Lang.Object
 	{
 		public const string ScanResultsAvailableAction = "android.net.wifi.SCAN_RESULTS";
 		public bool IsWifiEnabled => DeviceSettings.WifiEnabled;
-		public WifiInfo ConnectionInfo => new WifiInfo();
 
 		// Results of the last scan: the networks in range, seen only with the location permission.
 		public IList<ScanResult> ScanResults =>

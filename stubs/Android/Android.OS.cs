@@ -12,7 +12,7 @@ namespace Android.OS
 		public bool GetBoolean(string key) => values.TryGetValue(key, out var v) && v is bool b && b;
 	}
 
-	public enum BuildVersionCodes { Lollipop = 21, M = 23, N = 24, O = 26, P = 28, Q = 29, R = 30, S = 31, Tiramisu = 33 }
+	public enum BuildVersionCodes { O = 26, Tiramisu = 33 }
 
 	public static class Build
 	{

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace Android.Text
 {
 	[System.Flags]
-	public enum InputTypes { Null = 0, ClassText = 1, ClassNumber = 2, ClassPhone = 3, TextVariationPassword = 0x80 }
+	public enum InputTypes { ClassText = 1, ClassNumber = 2, ClassPhone = 3, TextVariationPassword = 0x80 }
 
 	public interface ISpanned { }
 
@@ -47,8 +47,5 @@ namespace Android.Text.Method
 
 namespace Android.Text.Format
 {
-	public static class DateUtils
-	{
-		public const long SecondInMillis = 1000, MinuteInMillis = 60 * SecondInMillis, HourInMillis = 60 * MinuteInMillis;
-	}
+	static class Namespace { }
 }

@@ -11,7 +11,6 @@ namespace Android.Util
 	public class DisplayMetrics : Java.Lang.Object
 	{
 		public int WidthPixels { get; set; } = 1080;
-		public int HeightPixels { get; set; } = 2340;
 		public float Density { get; set; } = 2.625f;
 	}
 }

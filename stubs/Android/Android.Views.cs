@@ -12,9 +12,9 @@ using Android.Content;
 namespace Android.Views
 {
 	public enum ViewStates { Visible = 0, Invisible = 4, Gone = 8 }
-	[Flags] public enum GravityFlags { Left = 3, Right = 5, Start = 8388611, End = 8388613 }
-	[Flags] public enum WindowManagerFlags { KeepScreenOn = 128, Fullscreen = 1024 }
-	public enum SoftInput { AdjustUnspecified = 0, AdjustResize = 16, AdjustPan = 32, AdjustNothing = 48 }
+	[Flags] public enum GravityFlags { Start = 8388611 }
+	[Flags] public enum WindowManagerFlags { KeepScreenOn = 128 }
+	public enum SoftInput { AdjustNothing = 48 }
 
 	// An activity's window: the flags the app sets on it.
 	public class Window : Java.Lang.Object
@@ -62,7 +62,6 @@ namespace Android.Views
 		public View Find(Func<View, bool> match) => match(this) ? this : (this as ViewGroup)?.Children.Select(c => c.Find(match)).FirstOrDefault(v => v != null);
 
 		public bool Post(Action action) { Device.Post(action); return true; }
-		public bool PostDelayed(Action action, long delayMillis) { Device.PostDelayed(action, delayMillis); return true; }
 		public bool RequestFocus() { Device.Focused = this; return true; }
 
 		public void SetBackgroundResource(int resId) => BackgroundName = Device.ResourceName(resId, null);
@@ -166,7 +165,6 @@ namespace Android.Views
 
 		public class MarginLayoutParams : LayoutParams
 		{
-			public MarginLayoutParams(int width, int height) : base(width, height) { }
 			public MarginLayoutParams(LayoutParams source) : base(source) { }
 			public int LeftMargin { get; set; }
 			public int TopMargin { get; set; }
@@ -242,8 +240,8 @@ namespace Android.Views
 
 namespace Android.Views.InputMethods
 {
-	public enum ImeAction { None = 1, Go = 2, Search = 3, Send = 4, Next = 5, Done = 6 }
-	public enum HideSoftInputFlags { None = 0, ImplicitOnly = 1, NotAlways = 2 }
+	public enum ImeAction { Done = 6 }
+	public enum HideSoftInputFlags { None = 0 }
 
 	public class InputMethodManager : Java.Lang.Object
 	{

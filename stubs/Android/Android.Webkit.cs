@@ -15,7 +15,7 @@ using Android.Views;
 
 namespace Android.Webkit
 {
-	public enum ClientError { Unknown = -1, HostLookup = -2, Connect = -6, Timeout = -8, Redirect = -9, BadUrl = -12, File = -13, FileNotFound = -14, FailedSslHandshake = -11 }
+	public enum ClientError { Unknown = -1, HostLookup = -2, Connect = -6, Timeout = -8, BadUrl = -12, File = -13, FileNotFound = -14, FailedSslHandshake = -11 }
 
 	public class WebSettings : Java.Lang.Object
 	{
@@ -123,8 +123,8 @@ namespace Android.Webkit
 				var page = await response.Content.ReadAsStringAsync();
 				if (status >= 400)
 				{
-					var req = new Request(uri, "GET");
-					var res = new WebResourceResponse(response.Content.Headers.ContentType?.MediaType, null, status, response.ReasonPhrase, null, null);
+					var req = new Request();
+					var res = new WebResourceResponse();
 					Device.Post(() => { if (current()) client.OnReceivedHttpError(this, req, res); });
 				}
 				return page;
@@ -161,30 +161,15 @@ namespace Android.Webkit
 
 		class Request : Java.Lang.Object, IWebResourceRequest
 		{
-			public Request(Uri url, string method) { Url = global::Android.Net.Uri.Parse(url.ToString()); Method = method; }
-			public global::Android.Net.Uri Url { get; }
-			public string Method { get; }
 		}
 	}
 
 	public interface IWebResourceRequest
 	{
-		global::Android.Net.Uri Url { get; }
-		string Method { get; }
 	}
 
 	public class WebResourceResponse : Java.Lang.Object
 	{
-		public WebResourceResponse(string mimeType, string encoding, int statusCode, string reasonPhrase, System.Collections.Generic.IDictionary<string, string> responseHeaders, Stream data)
-		{
-			MimeType = mimeType; Encoding = encoding; StatusCode = statusCode; ReasonPhrase = reasonPhrase; ResponseHeaders = responseHeaders; Data = data;
-		}
-		public string MimeType { get; }
-		public string Encoding { get; }
-		public int StatusCode { get; }
-		public string ReasonPhrase { get; }
-		public System.Collections.Generic.IDictionary<string, string> ResponseHeaders { get; }
-		public Stream Data { get; }
 	}
 
 	// What a WebView reports while it loads; by default it follows every link and redirect itself.
@@ -209,7 +194,6 @@ namespace Android.Webkit
 
 		public abstract class FileChooserParams : Java.Lang.Object
 		{
-			public abstract string[] GetAcceptTypes();
 		}
 	}
 

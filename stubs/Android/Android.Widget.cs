@@ -44,14 +44,6 @@ namespace Android.Widget
 		public void SetTextColor(Color color) => TextColor = color;
 
 		public event EventHandler<EditorActionEventArgs> EditorAction;
-		// The keyboard's action key (Done, Next...) pressed in this field.
-		public bool OnEditorAction(ImeAction action)
-		{
-			var e = new EditorActionEventArgs(action);
-			EditorAction?.Invoke(this, e);
-			return EditorAction != null && e.Handled;
-		}
-
 		// What a person reads in the field: the text as the transformation shows it (dots for a password).
 		protected string Shown => TransformationMethod?.GetTransformation(Text) ?? Text;
 
@@ -71,7 +63,7 @@ namespace Android.Widget
 
 		public override string Describe() => Line(Quote(Shown));
 
-		public enum BufferType { Normal = 0, Spannable = 1, Editable = 2 }
+		public enum BufferType { Spannable = 1, Editable = 2 }
 
 		public class EditorActionEventArgs : EventArgs
 		{
@@ -232,7 +224,6 @@ namespace Android.Widget
 
 		public new class LayoutParams : MarginLayoutParams
 		{
-			public LayoutParams(int width, int height) : base(width, height) { }
 			public LayoutParams(ViewGroup.LayoutParams source) : base(source ?? new ViewGroup.LayoutParams(MatchParent, WrapContent))
 			{
 				if (source is MarginLayoutParams m) { LeftMargin = m.LeftMargin; TopMargin = m.TopMargin; RightMargin = m.RightMargin; BottomMargin = m.BottomMargin; }
@@ -258,11 +249,6 @@ namespace Android.Widget
 	public class RelativeLayout : ViewGroup
 	{
 		public RelativeLayout(Context context) : base(context) { }
-	}
-
-	public class ScrollView : FrameLayout
-	{
-		public ScrollView(Context context) : base(context) { }
 	}
 
 	// Adapters: a list asks them how many rows there are and for each row's view.

@@ -102,7 +102,7 @@ namespace AndroidX.RecyclerView.Widget
 	// Lets a person drag rows of the list it is attached to, as its callback allows.
 	public class ItemTouchHelper : Java.Lang.Object
 	{
-		public const int Up = 1, Down = 2, Left = 4, Right = 8;
+		public const int Up = 1, Down = 2;
 		readonly Callback callback;
 		RecyclerView list;
 		public ItemTouchHelper(Callback callback) { this.callback = callback; }

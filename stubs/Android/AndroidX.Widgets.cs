@@ -61,8 +61,5 @@ namespace AndroidX.AppCompat.Widget
 
 namespace AndroidX.Core.View
 {
-	public static class GravityCompat
-	{
-		public const int Start = 0x800003, End = 0x800005;
-	}
+	static class Namespace { }
 }

@@ -48,7 +48,6 @@ namespace BottomNavigationBar
 
 		public void SetItems(int menuRes) { items = new Menu(Context, menuRes); current = 0; }
 
-		public int CurrentTabPosition => current;
 
 		// The listener hears at once which tab is selected.
 		public void SetOnMenuTabClickListener(IOnMenuTabClickListener listener)

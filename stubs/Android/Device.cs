@@ -176,12 +176,6 @@ namespace Android.App
 			lock (gate) { queue.Enqueue(action); pending++; posts++; Monitor.PulseAll(gate); }
 		}
 
-		public static void PostDelayed(Action action, long delayMillis)
-		{
-			int gen = generation;
-			System.Threading.Tasks.Task.Delay((int)delayMillis).ContinueWith(_ => { if (gen == generation) Post(action); });
-		}
-
 		static void Loop(object gen)
 		{
 			while (true)

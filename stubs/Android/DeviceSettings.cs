@@ -14,7 +14,6 @@ namespace Android
 		// ANDROID_WIFI: Wi-Fi radio on and joined to ANDROID_SSID. ANDROID_ONLINE: any network at all.
 		public static bool WifiEnabled => On("ANDROID_WIFI");
 		public static bool Online => On("ANDROID_ONLINE");
-		public static bool OnWifi => WifiEnabled && Online;
 		public static string Ssid => Get("ANDROID_SSID", "HomeWiFi");
 		public static string[] ScanList => WifiEnabled ? List(Get("ANDROID_WIFI_SCAN", Ssid)) : new string[0];
 		public static string Locale => Get("ANDROID_LOCALE", "en");

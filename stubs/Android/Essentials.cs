@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace Xamarin.Essentials
 {
-	public enum ConnectionProfile { Unknown = 0, Bluetooth = 1, Cellular = 2, Ethernet = 3, WiFi = 4 }
+	public enum ConnectionProfile { Cellular = 2, WiFi = 4 }
 
 	public static class Connectivity
 	{

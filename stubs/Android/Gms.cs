@@ -11,7 +11,7 @@ using Android.Gms.Maps.Model;
 namespace Android.App
 {
 	[Flags]
-	public enum PendingIntentFlags { UpdateCurrent = 0x08000000, Immutable = 0x04000000 }
+	public enum PendingIntentFlags { UpdateCurrent = 0x08000000 }
 
 	// An intent the system sends later on the app's behalf (here: broadcasts).
 	public class PendingIntent : Java.Lang.Object
@@ -35,7 +35,7 @@ namespace Android.Gms.Common
 {
 	public static class ConnectionResult
 	{
-		public const int Success = 0, ServiceMissing = 1, ServiceVersionUpdateRequired = 2, ServiceDisabled = 3;
+		public const int Success = 0, ServiceMissing = 1, ServiceDisabled = 3;
 	}
 
 	public class GoogleApiAvailability : Java.Lang.Object

@@ -95,16 +95,10 @@ namespace Google.Android.Material.Navigation
 
 namespace Google.Android.Material.BottomNavigation
 {
-	public class BottomNavigationView : FrameLayout
-	{
-		public BottomNavigationView(Context context) : base(context) { }
-	}
+	static class Namespace { }
 }
 
 namespace Google.Android.Material.Dialog
 {
-	public class MaterialAlertDialogBuilder : AndroidX.AppCompat.App.AlertDialog.Builder
-	{
-		public MaterialAlertDialogBuilder(Context context) : base(context) { }
-	}
+	static class Namespace { }
 }

@@ -28,8 +28,5 @@ namespace Java.Lang
 
 	public class Runnable : Object
 	{
-		readonly Action action;
-		public Runnable(Action action) { this.action = action; }
-		public void Run() => action();
 	}
 }

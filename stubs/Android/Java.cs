@@ -24,7 +24,7 @@ namespace Java.Util
 {
 	public class Locale : Java.Lang.Object
 	{
-		public enum Category { Display, Format }
+		public enum Category { Display }
 
 		static readonly Dictionary<Category, Locale> byCategory = new Dictionary<Category, Locale>();
 		public Locale(string language) { Language = language.ToLowerInvariant(); }
@@ -32,7 +32,6 @@ namespace Java.Util
 
 		// The phone's language (ANDROID_LOCALE).
 		public static Locale Default => new Locale(Android.DeviceSettings.Locale.Split('-', '_')[0]);
-		public static Locale GetDefault(Category category) { lock (byCategory) return byCategory.TryGetValue(category, out var l) ? l : Default; }
 		public static void SetDefault(Category category, Locale locale) { lock (byCategory) byCategory[category] = locale; }
 		public override string ToString() => Language;
 	}

@@ -35,7 +35,6 @@ namespace StandInServers
         public WebApplication Control;
         public Action<string, string, string, string> BindPlant;
         public Dictionary<string, string> Env;
-        public List<string> Lines;
     }
 
     // The caller (console program or test) decides when the servers stop, not the host's signal handling.
@@ -90,7 +89,7 @@ namespace StandInServers
             foreach (var p in State.Controllers)
                 s.Lines.Add($"Controller {p.Controller.Devtype,-8} {p.Name,-16} code {p.Code}  127.0.0.1:{p.Controller.Port + offset}  user {p.Controller.User} password {p.Controller.Password}");
             StartIot(new IotContext { Seed = seed.TryGetProperty("iot", out var iot) ? iot : default, Offset = offset, Control = control,
-                BindPlant = (code, pwd, mac, ip) => { lock (State) State.Bind(code, pwd, mac, ip); }, Env = s.Env, Lines = s.Lines });
+                BindPlant = (code, pwd, mac, ip) => { lock (State) State.Bind(code, pwd, mac, ip); }, Env = s.Env });
             foreach (var e in s.Env)
             {
                 Environment.SetEnvironmentVariable(e.Key, e.Value);
