@@ -4,6 +4,7 @@ using System.Threading;
 using Android.Gms.Location;
 using StandInServers;
 using Xunit;
+using static DominaCloud.Tests.Steps;
 
 namespace DominaCloud.Tests
 {
@@ -11,14 +12,6 @@ namespace DominaCloud.Tests
 	public class AccountTests
 	{
 		const string Mario = "mario.rossi@example.com";
-
-		static string LogIn(string email, string password)
-		{
-			App.Do("tab 3");
-			App.Do($"type txtUsername \"{email}\"");
-			App.Do($"type txtPassword \"{password}\"");
-			return App.Do("tap btnLogin");
-		}
 
 		static string Register(string name, string email, string password, string confirm)
 		{
@@ -37,7 +30,6 @@ namespace DominaCloud.Tests
 		}
 
 		// Asserts the screen shows the text, and shows the screen when it does not.
-		static void Shows(string text, string screen) => Assert.True(screen.Contains(text), "\"" + text + "\" not in:\n" + screen);
 
 		static T Cloud<T>(Func<State, T> read) { lock (Servers.State) return read(Servers.State); }
 		static User CloudUser(string email) => Cloud(s => s.FindUser(email));
@@ -54,12 +46,6 @@ namespace DominaCloud.Tests
 			// The form leaves the back button in the semaphore's place.
 			Shows("btnLogout", LogIn(email, "segreto1"));
 			return email;
-		}
-
-		static void WaitUntil(Func<bool> done, string what)
-		{
-			for (var until = DateTime.Now.AddSeconds(10); !done(); Thread.Sleep(100))
-				if (DateTime.Now > until) throw new TimeoutException(what);
 		}
 
 		[Fact]

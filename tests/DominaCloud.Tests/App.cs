@@ -81,4 +81,25 @@ namespace DominaCloud.Tests
 				return http.PostAsync(Servers.ControlUrl + path, null).Result.Content.ReadAsStringAsync().Result;
 		}
 	}
+
+	// Steps and checks the tests share.
+	public static class Steps
+	{
+		public static void Shows(string text, string screen) => Assert.True(screen.Contains(text), "\"" + text + "\" not in:\n" + screen);
+
+		public static void WaitUntil(Func<bool> done, string what, int seconds = 15)
+		{
+			for (var until = DateTime.Now.AddSeconds(seconds); !done(); System.Threading.Thread.Sleep(100))
+				if (DateTime.Now > until) throw new TimeoutException(what);
+		}
+
+		// Logs in to the cloud on the account tab; the screen that follows.
+		public static string LogIn(string email, string password)
+		{
+			App.Do("tab 3");
+			App.Do($"type txtUsername \"{email}\"");
+			App.Do($"type txtPassword \"{password}\"");
+			return App.Do("tap btnLogin");
+		}
+	}
 }

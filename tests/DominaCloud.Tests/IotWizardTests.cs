@@ -3,13 +3,13 @@ using System.Linq;
 using System.Net.Http;
 using StandInServers;
 using Xunit;
+using static DominaCloud.Tests.Steps;
 
 namespace DominaCloud.Tests
 {
 	// The AVE IoT wizards against the device stand-ins: a new plant (J16) and the settings of a saved plant (J17).
 	public class IotWizardTests
 	{
-		static void Shows(string text, string screen) => Assert.True(screen.Contains(text), "\"" + text + "\" not in:\n" + screen);
 		static string Do(string command) => App.Do(command);
 		static string IotPlants() { using (var http = new HttpClient()) return http.GetStringAsync(App.Servers.ControlUrl + "/iot").Result; }
 		static deviceInfoIOT Saved(string rnMac) => AddressBookManager.GetIOTBook().Single(p => p.RNMac == rnMac);

@@ -5,6 +5,7 @@ using System.Threading;
 using Android.App;
 using StandInServers;
 using Xunit;
+using static DominaCloud.Tests.Steps;
 
 namespace DominaCloud.Tests
 {
@@ -12,7 +13,6 @@ namespace DominaCloud.Tests
 	// favourite, web view and map, removed, added by address, created in the cloud; driven as a person does.
 	public class PlantsTests
 	{
-		static void Shows(string text, string screen) => Assert.True(screen.Contains(text), "\"" + text + "\" not in:\n" + screen);
 		static void Hides(string text, string screen) => Assert.False(screen.Contains(text), "\"" + text + "\" in:\n" + screen);
 		static string S(int id) => Application.Context.Resources.GetString(id);
 
@@ -30,12 +30,6 @@ namespace DominaCloud.Tests
 		static string Until(string text, string screen) => screen.Contains(text) ? screen : Do($"waitfor \"{text}\"");
 		static void Toast(int id, string screen) => Shows(S(id), Until(S(id), screen));
 
-		static void WaitUntil(Func<bool> done, string what)
-		{
-			for (var until = DateTime.Now.AddSeconds(10); !done(); Thread.Sleep(100))
-				if (DateTime.Now > until) throw new TimeoutException(what);
-		}
-
 		// The loopback address of a seeded controller, as the servers list it.
 		static string Address(string plant) => Regex.Match(App.Servers.Lines.First(l => l.StartsWith("Controller") && l.Contains(" " + plant + " ")), @"127\.0\.0\.1:\d+").Value;
 
@@ -43,10 +37,7 @@ namespace DominaCloud.Tests
 
 		static string LogIn(string email = "mario.rossi@example.com", string password = "casa1234", string plant = "Villa Mare")
 		{
-			Do("tab 3");
-			Do("type txtUsername " + email);
-			Do("type txtPassword " + password);
-			Shows("semaphoreGREEN", Do("tap btnLogin"));
+			Shows("semaphoreGREEN", Steps.LogIn(email, password));
 			Do("tab 0");
 			return Do($"waitfor \"{plant}\"");
 		}

@@ -7,20 +7,13 @@ using Android.App;
 using Android.Content;
 using NetworkLocation.Utility;
 using Xunit;
+using static DominaCloud.Tests.Steps;
 
 namespace DominaCloud.Tests
 {
 	// J1 start, J20 settings tab, J21 IoT options, J24 log viewer.
 	public class StartTests
 	{
-		static string LogIn(string user, string password)
-		{
-			App.Do("tab 3");
-			App.Do("type txtUsername " + user);
-			App.Do("type txtPassword " + password);
-			return App.Do("tap btnLogin");
-		}
-
 		static string Token() => Regex.Match(App.Data("shared_prefs/com.google.firebase.messaging.xml"), "name=\"token\">([^<]+)<").Groups[1].Value;
 		static string Cloud()
 		{
