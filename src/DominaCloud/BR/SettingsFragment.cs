@@ -134,7 +134,7 @@ namespace DominaCloud
 
             geoloc.CheckedChange += (sender, e) =>
             {
-                GlobalValues.enableGeoLoc = rotation.Checked;
+                GlobalValues.enableGeoLoc = geoloc.Checked;
                 GlobalValues.saveOptions();
 
                 if (!geoloc.Checked)

@@ -6,7 +6,7 @@ using Android.Runtime;
 
 namespace DominaCloud
 {
-    [BroadcastReceiver(Exported = true, Enabled = true, Name = "it.ave.solbelio.GeofenceBroadcastReceiver")]
+    [BroadcastReceiver(Exported = false, Enabled = true, Name = "it.ave.solbelio.GeofenceBroadcastReceiver")]
     public class GeofenceBroadcastReceiver : BroadcastReceiver
     {
         public override void OnReceive(Context context, Intent intent)

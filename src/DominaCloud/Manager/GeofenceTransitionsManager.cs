@@ -27,7 +27,7 @@ namespace DominaCloud
         protected override void OnHandleWork(Intent intent)
         {
             GeofencingEvent geofencingEvent = GeofencingEvent.FromIntent(intent);
-            if (geofencingEvent.HasError)
+            if (geofencingEvent == null || geofencingEvent.HasError)
             {
                 System.Console.WriteLine("Errore, Orrore!");
                 return;
