@@ -82,6 +82,10 @@ namespace DominaCloud.Tests
 			Assert.Contains("toast: Without the location and storage permissions", screen);
 			Assert.Empty(Wifi.WiFiNetworks);
 			Assert.Contains("TextView#permission \"KO\"", App.Do("tab 4"));
+			// Location is asked again at the next start: allowed this time, the scan works.
+			Environment.SetEnvironmentVariable("ANDROID_DENY", null);
+			App.Restart();
+			Assert.Equal(new[] { "HomeWiFi", "Vicini" }, Wifi.WiFiNetworks);
 			// Only storage refused: the scan works, the label still says KO, and the request is not asked again.
 			screen = App.Start("ANDROID_DENY=WRITE_EXTERNAL_STORAGE", "ANDROID_WIFI_SCAN=HomeWiFi,Vicini");
 			Assert.Contains("toast: Without the location", screen);

@@ -89,7 +89,7 @@ namespace DominaCloud
                     notification.SetChannelId("SolbeLio");
                 }
             }
-            if (checkPermissionFirstTime())
+            if (checkPermissionFirstTime() && ContextCompat.CheckSelfPermission(this, Manifest.Permission.AccessFineLocation) == Permission.Granted)
             {
                 wifi_ssid.GetWifiNetworks();
             }
