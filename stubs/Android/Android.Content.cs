@@ -49,6 +49,8 @@ namespace Android.Content
 		public Android.Net.Uri Data { get; set; }
 		readonly List<string> categories = new List<string>();
 		public Intent AddCategory(string category) { categories.Add(category); return this; }
+		internal string MimeType { get; private set; }
+		public Intent SetType(string type) { MimeType = type; return this; }
 		public static Intent CreateChooser(Intent target, string title) => new Intent(ActionChooser) { Chosen = target };
 		public Intent Chosen { get; private set; }
 		public Intent PutExtra(string name, object value) { extras[name] = value; return this; }

@@ -253,7 +253,7 @@ namespace DominaCloud.Tests
 		}
 
 		[Fact]
-		public void ReloadOnRotateOpensTheReloadingWebViewWithTheRelaySession()
+		public void ReloadOnRotateOpensTheReloadingWebViewWithTheRelayOrTheLanSession()
 		{
 			App.Start();
 			Do("tab 4");
@@ -268,6 +268,9 @@ namespace DominaCloud.Tests
 				Shows($"\"https://{App.Servers.CloudHost}/access/_TS01/main.php\" title \"Villa Mare - TS01\"", page);
 			}
 			finally { Lan("100101", true); }
+			// On the LAN the page gets the plant's own session.
+			Do("back");
+			Shows("Logged in as admin", Until("Logged in as admin", Do("tap \"Villa Mare\"")));
 		}
 
 		[Fact]

@@ -63,7 +63,7 @@ namespace DominaCloud
             base.OnResume();
             if (first_start || GlobalValues.discardWebview)
             {
-                if (localSavedInstanceState == null)
+                if (localSavedInstanceState == null || GlobalValues.discardWebview)
                 {
                     if (this.embeddedView == null) { wv.LoadUrl(this.url); }
                     else
@@ -155,6 +155,7 @@ namespace DominaCloud
                 {
                     string portal = System.Environment.GetEnvironmentVariable("DOMINACLOUD_COOKIE_DOMAIN") ?? "portal.example";
                     cm.SetCookie("https://" + portal, cookie.Value.Key + "=" + cookie.Value.Value + "; Domain=" + portal + "; SameSite=None; Secure");  
+                    if (embeddedView == null && !url.Contains(GlobalValues.connectionHost)) { cm.SetCookie(url, cookie.Value.Key + "=" + cookie.Value.Value); }
                 }
                 CookieSyncManager.Instance.Sync();
             }            
@@ -167,7 +168,7 @@ namespace DominaCloud
                 {
                     _mUploadMessage = uploadMsg;
                     Intent i = new Intent(Intent.ActionGetContent);
-
+                    i.SetType(string.IsNullOrEmpty(acceptType) ? "*/*" : acceptType);
                     i.AddCategory(Intent.CategoryOpenable);
                     StartActivityForResult(Intent.CreateChooser(i, "File Chooser"), FILE_CHOOSER_RESULT_CODE);
                 }, this); //pass 'this' so that the class can access StartActivityForResult

@@ -55,7 +55,7 @@ namespace DominaCloud
             base.OnResume();            
             if (first_start || GlobalValues.discardWebview)
             {
-                if (localSavedInstanceState == null)
+                if (localSavedInstanceState == null || GlobalValues.discardWebview)
                 {
                     if (this.embeddedView == null) { wv.LoadUrl(this.url); }
                     else
@@ -171,7 +171,7 @@ namespace DominaCloud
             {
                 _mUploadMessage = uploadMsg;
                 Intent i = new Intent(Intent.ActionGetContent);
-
+                i.SetType(string.IsNullOrEmpty(acceptType) ? "*/*" : acceptType);
                 i.AddCategory(Intent.CategoryOpenable);
                 StartActivityForResult(Intent.CreateChooser(i, "File Chooser"), FILE_CHOOSER_RESULT_CODE);
             }, this); //pass 'this' so that the class can access StartActivityForResult
