@@ -46,7 +46,7 @@ namespace DominaCloud.Fragments
             return view;
         }
 
-        public void doCreaUtente()
+        public async void doCreaUtente()
         {
             GlobalValues.mainVC.DismissKeyboard();
 
@@ -84,13 +84,13 @@ namespace DominaCloud.Fragments
             // CREA UTENTE
             String url = GlobalValues.remoteUtentiuUrl + "?";
             url += "IDUtente=-1&";
-            url += "Nome=" + username + "&";
-            url += "data=" + EncodeFromString(email + "|" + password)+"&";
+            url += "Nome=" + Uri.EscapeDataString(username) + "&";
+            url += "data=" + Uri.EscapeDataString(EncodeFromString(email + "|" + password))+"&";
 
             WebClient wc = new WebClient();
             try
             {
-                String data = wc.DownloadString(url);
+                String data = await wc.DownloadStringTaskAsync(url);
                 if ((data != null))
                 {
                     String[] strarray_all = data.Split(",");
@@ -117,6 +117,7 @@ namespace DominaCloud.Fragments
             }
             finally
             {
+                wc.Dispose();
                 GlobalValues.mainVC.showLoadingOverlay(false);
             }
         }
@@ -166,7 +167,7 @@ namespace DominaCloud.Fragments
 
         public bool isValidEmail(string email)
         {
-            if (Regex.Match(email, @"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,3})+)$").Success)
+            if (Regex.Match(email, @"^([\w\.\-]+)@([\w\-]+)((\.(\w){2,})+)$").Success)
             {
                 return true;
             }

@@ -19,7 +19,10 @@ namespace DominaCloud.Tests
 			App.Do("type edittext_utente_conferma_email " + email);
 			App.Do("type edittext_utente_conferma_password " + password);
 			App.Do("type edittext_utente_conferma_conferma_password " + confirm);
-			return App.Do("tap button_utente_conferma_salva");
+			var screen = App.Do("tap button_utente_conferma_salva");
+			// The cloud answers while the loading overlay shows.
+			WaitUntil(() => !Android.App.Device.Screen(true).Contains("loadingOverlay"), "the cloud's answer");
+			return screen + "\n" + App.Do("screen");
 		}
 
 		static string OpenRegistrationForm()
@@ -130,6 +133,21 @@ namespace DominaCloud.Tests
 			Shows("toast: The account is not active yet", LogIn(email, "segreto1"));
 			App.Control("/activate?email=" + email);
 			Shows($"lblLoggedIn \"{email}\"", LogIn(email, "segreto1"));
+		}
+
+		[Fact]
+		public void RegistrationShowsTheOverlayWhileTheCloudAnswersAndSendsNameAndPasswordAsTyped()
+		{
+			var email = "tom" + Guid.NewGuid().ToString("N").Substring(0, 6) + "@example.com";
+			App.Start();
+			OpenRegistrationForm();
+			Shows("toast: The two passwords are different.", Register("Tom & Jerry", email, "sconto%$50", "sconto"));
+			App.Do("type edittext_utente_conferma_conferma_password sconto%$50");
+			Shows("FrameLayout#loadingOverlay", CloudSlow(() => App.Do("tap button_utente_conferma_salva")));
+			Shows("dialog: Operazione Completata", App.Do("waitfor \"dialog: Operazione Completata\""));
+			var user = CloudUser(email);
+			Assert.Equal("Tom & Jerry", user.Name);
+			Assert.Equal(State.Sha(email + "sconto%$50"), user.Hash);
 		}
 
 		[Fact]

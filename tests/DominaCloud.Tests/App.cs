@@ -93,6 +93,15 @@ namespace DominaCloud.Tests
 				if (DateTime.Now > until) throw new TimeoutException(what);
 		}
 
+		// Runs the command while the cloud takes two seconds to answer; the screen that follows it.
+		public static string CloudSlow(Func<string> command)
+		{
+			var held = new System.Threading.ManualResetEventSlim();
+			new System.Threading.Thread(() => { lock (StandInServers.Servers.State) { held.Set(); System.Threading.Thread.Sleep(2000); } }).Start();
+			held.Wait();
+			return command();
+		}
+
 		// Logs in to the cloud on the account tab; the screen that follows.
 		public static string LogIn(string email, string password)
 		{
