@@ -36,6 +36,10 @@ namespace DominaCloud.Fragments
 
         private AveIOT aveiot = new AveIOT();
 
+        public NuovoImpiantoConfermaFragment()
+        {
+        }
+
         public NuovoImpiantoConfermaFragment(string immagine, string nome, string tipo, string codice, string password, string _IPAddress=null, string _RNMacAddress=null)
         {
             immagine_impianto = immagine;
@@ -45,11 +49,31 @@ namespace DominaCloud.Fragments
             password_impianto = password;
             IPAddress = _IPAddress;
             RNMacAddress = _RNMacAddress;
+
+            Arguments = new Bundle();
+            Arguments.PutString("immagine_impianto", immagine_impianto);
+            Arguments.PutString("nome_impianto", nome_impianto);
+            Arguments.PutString("tipo_impianto", tipo_impianto);
+            Arguments.PutString("codice_impianto", codice_impianto);
+            Arguments.PutString("password_impianto", password_impianto);
+            Arguments.PutString("IPAddress", IPAddress);
+            Arguments.PutString("RNMacAddress", RNMacAddress);
         }
 
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
+
+            if (Arguments != null)
+            {
+                immagine_impianto = Arguments.GetString("immagine_impianto");
+                nome_impianto = Arguments.GetString("nome_impianto");
+                tipo_impianto = Arguments.GetString("tipo_impianto");
+                codice_impianto = Arguments.GetString("codice_impianto");
+                password_impianto = Arguments.GetString("password_impianto");
+                IPAddress = Arguments.GetString("IPAddress");
+                RNMacAddress = Arguments.GetString("RNMacAddress");
+            }
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)

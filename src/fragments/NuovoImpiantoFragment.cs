@@ -92,7 +92,7 @@ namespace DominaCloud.Fragments
             resourceAdapter = new NuovoImpiantoAdapter(options, this);
             table.SetAdapter(resourceAdapter);
 
-            Task.Factory.StartNew(() => {
+            Activity.RunOnUiThread(() => {
                 resourceAdapter.NotifyDataSetChanged();
             });
 

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Threading.Tasks;
 
 namespace DominaCloud.Fragments
 {
@@ -29,6 +30,10 @@ namespace DominaCloud.Fragments
 
         private dominacloud_ios.ServiceClasses.AveIOT aveiot = new dominacloud_ios.ServiceClasses.AveIOT();
 
+        public NuovoImpiantoPasswordFragment()
+        {
+        }
+
         public NuovoImpiantoPasswordFragment(string _id_impianto, string _nome_impianto, string _immagine_impianto, string _IPAddress=null, string _RNMacAddress = null)
         {
             id_impianto = _id_impianto;
@@ -36,11 +41,27 @@ namespace DominaCloud.Fragments
             immagine_impianto = _immagine_impianto;
             RNMacAddress = _RNMacAddress;
             IPAddress = _IPAddress;
+
+            Arguments = new Bundle();
+            Arguments.PutString("id_impianto", id_impianto);
+            Arguments.PutString("nome_impianto", nome_impianto);
+            Arguments.PutString("immagine_impianto", immagine_impianto);
+            Arguments.PutString("IPAddress", IPAddress);
+            Arguments.PutString("RNMacAddress", RNMacAddress);
         }
 
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
+
+            if (Arguments != null)
+            {
+                id_impianto = Arguments.GetString("id_impianto");
+                nome_impianto = Arguments.GetString("nome_impianto");
+                immagine_impianto = Arguments.GetString("immagine_impianto");
+                IPAddress = Arguments.GetString("IPAddress");
+                RNMacAddress = Arguments.GetString("RNMacAddress");
+            }
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
@@ -64,14 +85,14 @@ namespace DominaCloud.Fragments
             return view;
         }
 
-        public void doCreaImpianto()
+        public async void doCreaImpianto()
         {
             GlobalValues.mainVC.DismissKeyboard();
 
             string password = txtPassword.Text.Trim();
             string confirm_password = txtConfirmPassword.Text.Trim();
             string username = GlobalValues.username;
-            string nome_impianto = txtNome.Text.Trim();
+            nome_impianto = txtNome.Text.Trim();
 
             if (isValidPassword(password) == false)
             {
@@ -102,7 +123,7 @@ namespace DominaCloud.Fragments
 
             try
             {
-                String data = GlobalValues.sendGetMessageToServer(result, null, GlobalValues.remoteImpiantiAddUrl);
+                String data = await Task.Run(() => GlobalValues.sendGetMessageToServer(result, null, GlobalValues.remoteImpiantiAddUrl));
                 if ((data != null))
                 {
                     String[] strarray_all = data.Split(",");
@@ -145,7 +166,7 @@ namespace DominaCloud.Fragments
 
         public bool isValidPassword(string password)
         {
-            if (password.Length < 6 || password.IndexOf("&") >= 0 || password.IndexOf("|") > 0)
+            if (password.Length < 6 || password.IndexOf("&") >= 0 || password.IndexOf("|") >= 0)
             {
                 return false;
             }

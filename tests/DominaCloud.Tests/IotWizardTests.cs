@@ -261,7 +261,10 @@ namespace DominaCloud.Tests
 				Do("type edittext_impianto_nuovo_conferma_password garage2");
 				Shows("toast: The two passwords are different.", Do("tap button_impianto_nuovo"));
 				Do("type edittext_impianto_nuovo_conferma_password garage1");
-				var code = System.Text.RegularExpressions.Regex.Match(Do("tap button_impianto_nuovo"), @"Plant code\\n(\d+)").Groups[1].Value;
+				Do("tap button_impianto_nuovo");
+				var screen = Do("waitfor \"Plant code\" 10");
+				Shows("The plant Garage has the code", screen);
+				var code = System.Text.RegularExpressions.Regex.Match(screen, @"Plant code\\n(\d+)").Groups[1].Value;
 				Do("tap button_result_plan_iot_config");
 				Shows("now linked to the cloud", Do("waitfor \"dialog: Plant linked\" 10"));
 				Do("dialog OK");

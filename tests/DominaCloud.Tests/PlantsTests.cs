@@ -332,7 +332,7 @@ namespace DominaCloud.Tests
 				Do("tap nuovoimpianto");
 				Do("row tabellarigheController 0");
 				Shows("impianti_view_immagine image impianto_tipo_1", Do("row tabellarigheController 1"));
-				foreach (var bad in new[] { "lago5", "lago&24", "lago|24" })
+				foreach (var bad in new[] { "lago5", "lago&24", "lago|24", "|lago24" })
 				{
 					Do("type edittext_impianto_nuovo_password " + bad);
 					Shows(S(Resource.String.loading_create_plant_error_password), Do("tap button_impianto_nuovo"));
@@ -343,19 +343,21 @@ namespace DominaCloud.Tests
 				Do("type edittext_impianto_nuovo_conferma_password lago2024");
 				Shows(S(Resource.String.loading_create_plant_error_nome_impianto), Do("tap button_impianto_nuovo"));
 				Do("type edittext_impianto_nuovo_nome \"Casa Lago\"");
-				var screen = Do("tap button_impianto_nuovo");
+				var screen = CloudSlow(() => Do("tap button_impianto_nuovo"));
+				Shows("loadingMessage \"" + S(Resource.String.wait_creation_plant) + "\"", screen);
+				screen = Until(S(Resource.String.result_plan_tipo_result_1), screen);
 				string code;
 				lock (Servers.State) code = Servers.State.Plants.Single(p => p.Name == "Casa Lago" && p.Type == 1 && p.Password == "lago2024").Code;
 				Shows("textview_impianto_result_codice \"Plant code\\n" + code + "\"", screen);
 				Shows(S(Resource.String.result_plan_tipo_result_1), screen);
 				Do("tap result_plan_btn_save");
-				// An alarm plant, with a password that starts with '|'.
+				// An alarm plant.
 				Do("tap nuovoimpianto");
 				Do("row tabellarigheController 1");
 				Do("type edittext_impianto_nuovo_nome \"Allarme Lago\"");
-				Do("type edittext_impianto_nuovo_password |lago24");
-				Do("type edittext_impianto_nuovo_conferma_password |lago24");
-				screen = Do("tap button_impianto_nuovo");
+				Do("type edittext_impianto_nuovo_password lago2024");
+				Do("type edittext_impianto_nuovo_conferma_password lago2024");
+				screen = Until(S(Resource.String.result_plan_tipo_result_2), Do("tap button_impianto_nuovo"));
 				lock (Servers.State) code = Servers.State.Plants.Single(p => p.Name == "Allarme Lago" && p.Type == 2).Code;
 				Shows("Plant code\\n" + code, screen);
 				Shows(S(Resource.String.result_plan_tipo_result_2), screen);
