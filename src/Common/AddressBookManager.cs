@@ -216,7 +216,8 @@ namespace DominaCloud
 
 		public static void SaveIOTBook(List<deviceInfoIOT> devs)
 		{
-			// encrypt anyway
+			// encrypt anyway, on a copy: the caller's list keeps its plain values
+			devs = Deserialize<List<deviceInfoIOT>>(Serialize(devs));
 			foreach (var w in devs)
 			{
 				if (w.Ssid != null) 
