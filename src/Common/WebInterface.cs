@@ -42,8 +42,9 @@ namespace DominaCloud
 
 				return result;
 			}
-			catch
+			catch(Exception e)
 			{
+				Console.WriteLine("Error: " + e.Message);
 				return null;
 			}
 		}
@@ -60,8 +61,8 @@ namespace DominaCloud
 
 				baseUrl = _client.BaseAddress;
 
-				_client.Timeout = TimeSpan.FromSeconds(connTimeout);
-				var response = await _client.SendAsync(request);
+				using var timeout = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(connTimeout));
+				var response = await _client.SendAsync(request, timeout.Token);
 				return response;
 			}
 			catch(Exception e)

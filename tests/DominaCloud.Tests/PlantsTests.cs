@@ -181,6 +181,18 @@ namespace DominaCloud.Tests
 		}
 
 		[Fact]
+		public void OneWebClientAnswersEachRequestWithItsBody()
+		{
+			App.Start();
+			var probe = "http://" + Address("Villa Mare") + "/revealcode.php";
+			var wi = new WebInterface();
+			Assert.NotNull(wi.MakeGetRequest(probe, 4).Result);
+			Assert.Contains("00:0E:C4:10:01:01", wi.MakeGetRequest(probe, 4).Result?.Content.ReadAsStringAsync().Result);
+			var wc = new WebClientWithResponse();
+			Assert.Contains("00:0E:C4:10:01:01", wc.DownloadString(probe));
+		}
+
+		[Fact]
 		public void LoginFormSavesTheCredentialsAndAWrongPasswordClearsThem()
 		{
 			App.Start();
