@@ -68,7 +68,15 @@ namespace Android.Gms.Tasks
 	}
 }
 
-namespace Android.Gms.Extensions { static class Namespace { } }
+namespace Android.Gms.Extensions
+{
+	// Awaiting a Play-services task: its result, or the exception it failed with.
+	public static class TasksExtensions
+	{
+		public static System.Runtime.CompilerServices.TaskAwaiter<Java.Lang.Object> GetAwaiter(this Android.Gms.Tasks.Task task) =>
+			(task.IsSuccessful ? System.Threading.Tasks.Task.FromResult(task.Result) : System.Threading.Tasks.Task.FromException<Java.Lang.Object>(task.Exception)).GetAwaiter();
+	}
+}
 
 namespace Android.Gms.Location
 {

@@ -22,6 +22,7 @@ using Android.Net.Wifi;
 using System.Net.NetworkInformation;
 using Android.Locations;
 using Android.Util;
+using Android.Gms.Extensions;
 
 namespace DominaCloud
 {
@@ -91,8 +92,8 @@ namespace DominaCloud
         /* Notifications list */
         public static List<remoteNotification> RemNotifications = null;
 
-        public static string unpwdHash = extensions.sha256("user@example.com" + "PASSWORD_PLACEHOLDER");
-        public static string username = "user@example.com";
+        public static string unpwdHash = null;
+        public static string username = null;
 
         public static string cryptoSalt = "CRYPTO_SALT_PLACEHOLDER";
 
@@ -315,14 +316,14 @@ namespace DominaCloud
 
             data.Add("hash", getAuthToken(d));
 
-            string res = w.MakePostRequest(remoteServerUrl, data, d).Result.Content.ToString();
+            string res = w.MakePostRequest(remoteServerUrl, data, d).Result.Content.ReadAsStringAsync().Result;
 
             return res;
         }
 
         public static string sendGetMessageToServer(Dictionary<string, string> data, string tmpHash = null, string api = null) {
 
-            WebClient wc = new WebClientEx(new CookieContainer());
+            using WebClient wc = new WebClientEx(new CookieContainer());
 
             string address = remoteServerUrl;
 
@@ -370,7 +371,7 @@ namespace DominaCloud
 
             if (curToken == null)
             {
-                curToken = Firebase.Messaging.FirebaseMessaging.Instance.GetToken().GetResult(Java.Lang.Class.FromType(typeof(Firebase.Installations.InstallationTokenResult))).ToString();
+                curToken = (await Firebase.Messaging.FirebaseMessaging.Instance.GetToken()).ToString();
             }
 
             if (curToken == null)
