@@ -201,6 +201,7 @@ namespace DominaCloud
 
                 if (last_version == getEmbedVersion())
                 {// non c'e' da aggiornare
+                    webClient.Dispose();
                     return;
                 }
 
@@ -235,6 +236,7 @@ namespace DominaCloud
                         var message = ex.Message;
                         message = "";
                     }
+                    webClient.Dispose();
                 };
 
                 System.Uri uri = new System.Uri(getRemoteEmbeddedZip(last_version));
