@@ -48,6 +48,7 @@ namespace DominaCloud
 			var result =
 				policy.Execute(() =>
 				{
+					cookies.Clear();
 					foreach (DictionaryEntry e in domains)
 					{
 						var c = e.Value.GetType().GetField("m_list", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(e.Value);
