@@ -291,7 +291,7 @@ namespace DominaCloud
 					{
 						if (di.password != null)
 						{
-							doLogin(nav, di, remote, container, only_logged);
+							await doLogin(nav, di, remote, container, only_logged);
 						}
 						else if (only_logged == false)
 						{
@@ -307,7 +307,10 @@ namespace DominaCloud
 						{
 							//Try with remote
 							CookieContainer rcookieContainer = getCookie(di, true);
-							await doSavedConnect(loadingView, di, nav, rcookieContainer, true, only_logged);
+							if (di.remoteUrl != null)
+								await doSavedConnect(loadingView, di, nav, rcookieContainer, true, only_logged);
+							else if (only_logged == false)
+								Toast.MakeText(nav, Resource.String.noremotefound, ToastLength.Long).Show();
 						}
 						else if (only_logged == false)
 						{
@@ -340,6 +343,8 @@ namespace DominaCloud
 			}
 			catch
 			{
+				if (only_logged == false)
+					Toast.MakeText(nav, Resource.String.deviceNotOnline, ToastLength.Long).Show();
 			}
 			finally
 			{
@@ -409,7 +414,7 @@ namespace DominaCloud
 				dic.Add("email", GlobalValues.username);
 				String msg = GlobalValues.sendGetMessageToServer(dic);
 				remoteUrl url = JsonConvert.DeserializeObject<remoteUrl>(msg);
-				return url.Url;
+				return url?.Url;
 			}
 			catch (WebException ex)
 			{
@@ -558,7 +563,7 @@ namespace DominaCloud
 
 								if (adev.password != null)
 								{
-									doLogin(nav, adev, false, new CookieContainer());
+									await doLogin(nav, adev, false, new CookieContainer());
 								}
 								else
 								{
@@ -595,6 +600,7 @@ namespace DominaCloud
 			}
 			catch
 			{
+				Toast.MakeText(nav, Resource.String.deviceNotOnline, ToastLength.Long).Show();
 			}
 			finally
 			{
@@ -602,7 +608,7 @@ namespace DominaCloud
 			}
 		}
 
-		public static async void doLogin(Context nav, deviceInfo addev, bool remote, CookieContainer container, bool only_logged = false)
+		public static async Task doLogin(Context nav, deviceInfo addev, bool remote, CookieContainer container, bool only_logged = false)
 		{
 			string ipToUse = remote ? addev.remoteUrl : addev.LocalIpAddress;
 
@@ -678,6 +684,11 @@ namespace DominaCloud
 				nav.StartActivity(wIntent);
 				if (!(nav is TabbedActivity))
 					((Activity)nav).Finish();
+			}
+			else if (response == null || (int)response.StatusCode >= 500)
+			{
+				if (only_logged == false)
+					Toast.MakeText(nav, Resource.String.deviceNotOnline, ToastLength.Long).Show();
 			}
 			else
 			{

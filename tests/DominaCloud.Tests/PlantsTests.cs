@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -178,6 +179,13 @@ namespace DominaCloud.Tests
 			Assert.Equal("OK\n", App.Control("/bind?code=100101&password=villa123&mac=00:0E:C4:10:09:99"));
 			try { Toast(Resource.String.wrongdeviceaddresses, Do("tap \"Villa LAN\"")); }
 			finally { App.Control("/bind?code=100101&password=villa123&mac=00:0E:C4:10:01:01"); }
+			// Off Wi-Fi, the old server has no remote address for a plant kept on the phone only.
+			App.Start("ANDROID_WIFI=off");
+			Do("tab 4");
+			Do("check setConnection off");
+			AddressBookManager.SaveAddressBook(new List<deviceInfo> { new deviceInfo { MACAddress = "00:0E:C4:10:01:01", LocalIpAddress = Address("Villa Mare"), friendlyDesc = "Villa LAN", username = "admin", password = "ts01pass" } });
+			LogIn("anna.bianchi@example.com", "anna1234", "Villa LAN");
+			Toast(Resource.String.deviceNotOnline, Do("tap \"Villa LAN\""));
 		}
 
 		[Fact]
@@ -193,6 +201,11 @@ namespace DominaCloud.Tests
 			Assert.Contains("<username>admin</username>", villa);
 			Assert.DoesNotContain("<password>", villa);
 			Do("type password ts01pass");
+			// The controller drops off the LAN as the form is sent: it cannot be reached, and the password stays saved.
+			Lan("100101", false);
+			try { Toast(Resource.String.deviceNotOnline, Do("tap loginButton")); }
+			finally { Lan("100101", true); }
+			Assert.Contains("<password>ts01pass</password>", App.Data("addressbook.xml"));
 			Do("tap loginButton");
 			screen = Do("waitfor \"Logged in as admin\"");
 			Shows($"\"http://{Address("Villa Mare")}/_TS01/main.php\" title \"Villa Mare - TS01\"", screen);
