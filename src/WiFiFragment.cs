@@ -46,6 +46,7 @@ namespace DominaCloud
 
 		Thread threadSearch;
 		public System.Timers.Timer timerAVEIoT;
+		int presenzaInAttesa; // 1 until the reply or the timer, whichever comes first, handles the presence check
 
 		View Loading;
 		AlertDialog dialogListIOTImpianti;
@@ -120,6 +121,7 @@ namespace DominaCloud
 
             timerAVEIoT = new System.Timers.Timer();
             timerAVEIoT.Interval = 2000;
+            timerAVEIoT.AutoReset = false;
             timerAVEIoT.Elapsed += timer_VerifyPresenceOf;
 
 			return view;
@@ -175,6 +177,7 @@ namespace DominaCloud
             else if (type == 3) //LOCALIZZAZIONE
 			{
 
+                presenzaInAttesa = 1;
                 aveiot.dominaPlus.MessageReceived_iot_VerifyPresenceOf += myMessageReceived_iot_VerifyPresenceOf;
 
                 Activity.RunOnUiThread(() =>
@@ -289,7 +292,7 @@ namespace DominaCloud
 		}
 
 		/*
-            Send the search message to the multicast group and collect replies until no answer arrives within 5 seconds.
+            Send the search message to the multicast group and collect replies until no answer arrives within 5 seconds or the socket fails.
             Return plant name, IP address and MAC address of every plant that replied.
         */
 		static List<UDPReponse> sendUDPMulticastMessageAndWaitResponse(String multicastaddress, int remotePort, string textToSend)
@@ -350,9 +353,9 @@ namespace DominaCloud
 					}
 					catch (SocketException e)
 					{
+						socket_timed_out = true;
 						if (e.SocketErrorCode == SocketError.TimedOut)
 						{
-							socket_timed_out = true;
 							if (!imhere_exit)
 							{
 								Console.WriteLine("UDP RX Timeout Exceed with no answer.");
@@ -492,6 +495,7 @@ namespace DominaCloud
 
 		protected void timer_VerifyPresenceOf(object sender, ElapsedEventArgs e)
         {
+			if (Interlocked.Exchange(ref presenzaInAttesa, 0) == 0) return;
 			Disconnetti();
 			ApriImpianto();
 
@@ -499,7 +503,7 @@ namespace DominaCloud
 
 		private void myMessageReceived_iot_VerifyPresenceOf(object sender, AVEbusSharp.AVEDominaPlus.EventArgs_MessageReceived_iot_VerifyPresenceOf e)
 		{
-
+			if (Interlocked.Exchange(ref presenzaInAttesa, 0) == 0) return;
 			Disconnetti();
 
 			if (e.dest == MeshDevice.router)
