@@ -163,7 +163,7 @@ namespace DominaCloud
 				{
 					var authData = new Dictionary<string, string>();
 					authData.Add("command", "checkuser3");
-					authData.Add("email", txtUsername.Text);
+					authData.Add("email", txtUsername.Text.Trim());
 					string hash = extensions.sha256(txtUsername.Text.Trim() + txtPassword.Text.Trim());
 					string auth = GlobalValues.sendGetMessageToServer(authData, hash);
 					System.Console.WriteLine(auth);
@@ -173,13 +173,13 @@ namespace DominaCloud
 						if (authObj["login"] == "OK")
 						{
 							GlobalValues.loggedIn = true;
-							GlobalValues.username = txtUsername.Text;
+							GlobalValues.username = txtUsername.Text.Trim();
 
 							GlobalValues.unpwdHash = hash;
 
 							authInfo auinfo = new authInfo();
 							auinfo.hash = hash;
-							auinfo.username = txtUsername.Text;
+							auinfo.username = txtUsername.Text.Trim();
 							AddressBookManager.SaveAuthinfo(auinfo);
 
 
