@@ -105,8 +105,8 @@ namespace DominaCloud
                     {
                         if (password.Text == "222222")
                         {
-                            debug.Checked = true;
-                            setDebugWebviewTitle(lbldebug, int.Parse(id.Text));
+                            debug.Checked = int.TryParse(id.Text, out int version);
+                            setDebugWebviewTitle(lbldebug, version);
                             Toast.MakeText(Activity, Resource.String.debug_enabled, ToastLength.Long).Show();
                         }
                         else

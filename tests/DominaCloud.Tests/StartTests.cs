@@ -160,6 +160,10 @@ namespace DominaCloud.Tests
 			screen = App.Do("dialog OK");
 			Assert.Contains("toast: Wrong password.", screen);
 			Assert.Contains("SwitchCompat#debug [ ]", screen);
+			// The right password with no version sets none.
+			App.Do("check debug on");
+			App.Do("type \"Password\" 222222");
+			Assert.Contains("SwitchCompat#debug [ ]", App.Do("dialog OK"));
 			App.Do("check debug on");
 			App.Do("type \"Password\" 222222");
 			App.Do("type \"Version (e.g. 120)\" 121");
