@@ -151,7 +151,7 @@ namespace DominaCloud
                 string str = et.Text.Trim();
                 bool isAlphaNumerics = str.All(c => char.IsLetterOrDigit(c) || c == ' ' || c == '_' || c == '-');
 
-                if (et.Text.Length > 0 && et.Text.Length <= 14 && isAlphaNumerics)
+                if (str.Length > 0 && str.Length <= 14 && isAlphaNumerics)
                 {
                     item.Name = str;
                     NotifyDataSetChanged();

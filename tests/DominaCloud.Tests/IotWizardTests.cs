@@ -86,8 +86,11 @@ namespace DominaCloud.Tests
 				Shows("Devices found: 1", list);
 				Shows("Devices selected: 1", list);
 				Shows("Identify\" (disabled)", Do("tap btncheck"));
-				Do("tap btnName");
-				Shows("toast: The name must have 1 to 14", TypeInDialog("Sala/Luce", "Save"));
+				foreach (var bad in new[] { "Sala/Luce", "\"   \"" })
+				{
+					Do("tap btnName");
+					Shows("toast: The name must have 1 to 14", TypeInDialog(bad, "Save"));
+				}
 				Do("tap btnName");
 				Shows("btnName \"Luce sala\"", TypeInDialog("Luce sala", "Save"));
 				Do("tap btnConfirm");
@@ -277,8 +280,11 @@ namespace DominaCloud.Tests
 
 				// Rename: at most 14 characters; the plant and the cloud take the new name.
 				Do("tap btnSettings");
-				Do("tap btnCambiaNomeImpianto");
-				Shows("toast: The name must have 1 to 14", TypeInDialog("Garage di casa mia"));
+				foreach (var bad in new[] { "Garage di casa mia", "\"   \"" })
+				{
+					Do("tap btnCambiaNomeImpianto");
+					Shows("toast: The name must have 1 to 14", TypeInDialog(bad));
+				}
 				Do("tap btnCambiaNomeImpianto");
 				TypeInDialog("Box auto");
 				Shows("Operation completed", Do("waitfor \"dialog: Command sent\" 10"));

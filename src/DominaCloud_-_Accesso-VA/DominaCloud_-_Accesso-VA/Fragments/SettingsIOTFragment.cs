@@ -225,7 +225,7 @@ namespace DominaCloud.Fragments
                 string nomeImpianto = et.Text.Trim();
 
                 Boolean valid = (nomeImpianto.All(c => char.IsLetterOrDigit(c) || c == ' ' || c == '_' || c == '-') &&
-                et.Text.Length <= 14 && et.Text.Length > 0);
+                nomeImpianto.Length <= 14 && nomeImpianto.Length > 0);
 
                 if (!valid)
                 {
