@@ -64,6 +64,8 @@ namespace DominaCloud
                 if (!viewHolder.Name.HasOnClickListeners) viewHolder.Name.Click += EditDialogName;
 
                 viewHolder.Check.Tag = position;
+                viewHolder.Check.SetBackgroundResource(Resource.Drawable.settingsidentifybutton);
+                viewHolder.Check.Enabled = true;
                 if (!viewHolder.Check.HasOnClickListeners) viewHolder.Check.Click += IdentityDialog;
 
                 Paint paint = new Paint();
