@@ -496,7 +496,7 @@ namespace DominaCloud.Fragments
 
 
                 AlertDialog dialog = alert.Create();
-                dialog.SetTitle(this.GetString(2131820703));
+                dialog.SetTitle(this.GetString(Resource.String.labelErrConnessioneIOT));
                 dialog.SetMessage(szSSID + "\nMACAddress: " + deviceInfo.MACAddress + "\nIPAddress: " + deviceInfo.LocalIpAddress + szPIN  + "\n\n" + this.GetString(errorMessage));
                 dialog.SetButton("OK", (c, ev) =>
                 {
@@ -554,7 +554,7 @@ namespace DominaCloud.Fragments
 
                 });
 
-                alert.SetNegativeButton(Activity.Resources.GetString(2131820583), (senderAlert, args) =>
+                alert.SetNegativeButton(Activity.Resources.GetString(Resource.String.btnCancel), (senderAlert, args) =>
                 {
 
                 });
