@@ -48,6 +48,7 @@ namespace DominaCloud
             h.Impianto.SetImageResource(imparesource);  //assegna le icone
 
             holder.ItemView.SetOnLongClickListener(this);
+            holder.ItemView.Tag = h;
 
 
             //imposta le dimensioni della cella
@@ -292,7 +293,7 @@ namespace DominaCloud
         //Drag and drop ordinamento lista centrali
         public bool OnLongClick(View v)
         {
-            _mDragStartListener.OnStartDrag(_reOrderViewHolder);
+            _mDragStartListener.OnStartDrag((AddressBookViewHolder)v.Tag);
             return true;
         }
 
