@@ -42,6 +42,7 @@ namespace DominaCloud
                 viewHolder.Info.Text = "IP: " + iot.ip_address + " Mac:"+iot.mac;
                 
                 viewHolder.ItemView.SetOnClickListener(this);
+                viewHolder.ItemView.SetOnLongClickListener(this);
 
                 viewHolder.ItemView.Tag = position;
 
