@@ -87,7 +87,7 @@ namespace DominaCloud
                       {
                           Activity?.RunOnUiThread(() => Toast.MakeText(Activity, Resource.String.avm_err_devoffline, ToastLength.Short).Show());
                       }
-                      Activity.RunOnUiThread(() =>
+                      Activity?.RunOnUiThread(() =>
                       {
                           refresher.Refreshing = false;
                       });
@@ -125,6 +125,7 @@ namespace DominaCloud
 
             GlobalValues.mainVC?.showLoadingOverlay(true);
 
+            lock (GlobalValues.ramDevices)
             try
             {
                 if (devices != null && Activity != null)
@@ -202,6 +203,7 @@ namespace DominaCloud
                     }
                     catch (System.Exception)
                     {
+                        Activity?.RunOnUiThread(() => Toast.MakeText(Activity, Resource.String.login_noserver, ToastLength.Short).Show());
                     }
                 }
                 else
