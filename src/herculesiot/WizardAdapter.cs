@@ -64,6 +64,8 @@ namespace DominaCloud
                 if (!viewHolder.Name.HasOnClickListeners) viewHolder.Name.Click += EditDialogName;
 
                 viewHolder.Check.Tag = position;
+                viewHolder.Check.SetBackgroundResource(Resource.Drawable.settingsidentifybutton);
+                viewHolder.Check.Enabled = true;
                 if (!viewHolder.Check.HasOnClickListeners) viewHolder.Check.Click += IdentityDialog;
 
                 Paint paint = new Paint();
@@ -151,7 +153,7 @@ namespace DominaCloud
                 string str = et.Text.Trim();
                 bool isAlphaNumerics = str.All(c => char.IsLetterOrDigit(c) || c == ' ' || c == '_' || c == '-');
 
-                if (et.Text.Length > 0 && et.Text.Length <= 14 && isAlphaNumerics)
+                if (str.Length > 0 && str.Length <= 14 && isAlphaNumerics)
                 {
                     item.Name = str;
                     NotifyDataSetChanged();

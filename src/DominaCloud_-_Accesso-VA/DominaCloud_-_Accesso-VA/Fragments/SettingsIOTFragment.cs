@@ -225,7 +225,7 @@ namespace DominaCloud.Fragments
                 string nomeImpianto = et.Text.Trim();
 
                 Boolean valid = (nomeImpianto.All(c => char.IsLetterOrDigit(c) || c == ' ' || c == '_' || c == '-') &&
-                et.Text.Length <= 14 && et.Text.Length > 0);
+                nomeImpianto.Length <= 14 && nomeImpianto.Length > 0);
 
                 if (!valid)
                 {
@@ -496,7 +496,7 @@ namespace DominaCloud.Fragments
 
 
                 AlertDialog dialog = alert.Create();
-                dialog.SetTitle(this.GetString(2131820703));
+                dialog.SetTitle(this.GetString(Resource.String.labelErrConnessioneIOT));
                 dialog.SetMessage(szSSID + "\nMACAddress: " + deviceInfo.MACAddress + "\nIPAddress: " + deviceInfo.LocalIpAddress + szPIN  + "\n\n" + this.GetString(errorMessage));
                 dialog.SetButton("OK", (c, ev) =>
                 {
@@ -554,7 +554,7 @@ namespace DominaCloud.Fragments
 
                 });
 
-                alert.SetNegativeButton(Activity.Resources.GetString(2131820583), (senderAlert, args) =>
+                alert.SetNegativeButton(Activity.Resources.GetString(Resource.String.btnCancel), (senderAlert, args) =>
                 {
 
                 });
