@@ -99,6 +99,9 @@ namespace DominaCloud.Tests
 				Shows("toast: The two passwords are different.", Do("tap btnSetWifi"));
 				Do("type txtPWDConfirm casa-iot-1");
 				Do("tap btnSetWifi");
+				// After its final role the device settles for a few seconds; the screen keeps answering meanwhile.
+				Do("waitfor 100% 30");
+				Shows("100%", Do("wait 1"));
 				Shows("configured on the network \"AVE_0041\"", Do("waitfor lblFinal 30"));
 
 				var plant = Saved("AC:67:B2:00:00:41");
@@ -315,7 +318,50 @@ namespace DominaCloud.Tests
 				Assert.Equal(("CasaNuova", "nuova-pwd-1", true, true), (plant.Ssid, plant.Pwd, plant.HasRouter, plant.mustSendToCloud));
 				Shows("\"ssid\":\"CasaNuova\",\"router\":true", IotPlants());
 				Shows("has the IP address 127.0.0.2", Do("tap btnFinalRetry"));
+
+				// The same question asked by code that waits for the answer: Yes opens the plant and answers it.
+				Do("dialog \"Not now\"");
+				System.Threading.Tasks.Task<string> answer = null;
+				var activity = (AndroidX.Fragment.App.FragmentActivity)Android.App.Device.CurrentActivity;
+				Android.App.Device.Post(() => answer = DominaCloud.ServiceClasses.WizardIOTSupport.DisplayDialogConfirmImpianto(new UDPReponse { ip_address = "127.0.0.2", nome = "Casa IoT" }, activity, activity));
+				Shows("index.html?127.0.0.2&", Do("dialog Yes"));
+				Assert.True(answer.Wait(5000));
 			});
+		}
+
+		[Fact]
+		public void LeavingAWizardWhileItLooksForTheAccessPointEndsItsWork()
+		{
+			App.Start();
+			var output = Console.Out;
+			var log = new System.IO.StringWriter();
+			OnHotspot("127.0.0.6", () =>
+			{
+				Console.SetOut(log);
+				try
+				{
+					// New plant wizard: back while it looks for the access point; its wait goes with it.
+					OpenWizard();
+					Do("tap btnVerifyAP");
+					Assert.DoesNotContain("loadingOverlay", Do("back"));
+					Do("back");
+					// Router wizard: back to its first step and out, while it looks for the access point.
+					SaveByAddress("127.0.0.2");
+					Do("tap btnSettings");
+					SetHotspot("127.0.0.2");
+					Do("tap btnCambiaRouter");
+					Do("tap btnMulti");
+					Do("tap btnNext");
+					Do("tap btnVerifyAP");
+					Do("back");
+					Do("back");
+					Assert.DoesNotContain("loadingOverlay", Do("back"));
+					Do("wait 4");
+				}
+				finally { Console.SetOut(output); }
+			});
+			// Nothing of either wizard runs on once it is gone.
+			Assert.DoesNotContain("NullReferenceException", log.ToString());
 		}
 	}
 }

@@ -117,6 +117,14 @@ public class WizardRouterIOT : AndroidX.Fragment.App.Fragment
         public override void OnDestroyView()
         {
             base.OnDestroyView();
+            timerTentativo.Stop();
+            timerConfigurazione.Stop();
+            timerListaDispositivi.Stop();
+            aveiot.dominaPlus.MessageReceived_iot_VerifyPresenceOf -= myMessageReceived_iot_VerifyPresenceOf;
+            aveiot.dominaPlus.MessageReceived_iot_GetDeviceListPartialAnswer -= myMessageReceived_iot_GetDeviceListPartialAnswer;
+            aveiot.dominaPlus.MessageReceived_iot_RouterChange -= myMessageReceived_iot_RouterChange;
+            aveiot.Handler_SocketMuto -= myMessageReceived_iot_SocketMuto;
+            GlobalValues.HideWait();
             Task.Run(() =>
             {
                 Disconnetti();
@@ -281,12 +289,13 @@ public class WizardRouterIOT : AndroidX.Fragment.App.Fragment
                     // cambia il router del root node, ravviadolo su un canale.
                     this.Activity.RunOnUiThread(new Action(() => { GlobalValues.ShowWait("Ricerca ROOT NODE"); }));
                     num_tentativo_corrente = 0;
-                    Comandi(IOTCommand.VerifyRN);
+                    lastIOTCommand = IOTCommand.VerifyRN;
+                    Task.Run(() => Comandi(IOTCommand.VerifyRN)).ConfigureAwait(false);
                 }
                 else
                 {
                     // mostra elenco dispositivi
-                    Comandi(IOTCommand.DeviceList);
+                    Task.Run(() => Comandi(IOTCommand.DeviceList)).ConfigureAwait(false);
                 }
             };
 
@@ -375,8 +384,9 @@ public class WizardRouterIOT : AndroidX.Fragment.App.Fragment
             if(ParArrCommandOrdered.Count > 0)
             {
                 GlobalValues.WaitingMessage(ParArrCommandOrdered[0].Item3, ParArrCommandOrdered[0].Item4);
-                aveiot.CallEvent(ParArrCommandOrdered[0].Item5);
+                byte[] comando = ParArrCommandOrdered[0].Item5;
                 ParArrCommandOrdered.RemoveAt(0);
+                aveiot.CallEvent(comando);
             }
             else
             {

@@ -46,6 +46,7 @@ namespace DominaCloud.ServiceClasses
             (senderAlert, args) =>
             {
                 Activity.RunOnUiThread(() => { Connect(impianto.ip_address, nav); GlobalValues.mainVC.ClearBackStack(); });
+                tcs.SetResult(impianto.ip_address);
             });
 
             alert.SetNegativeButton(nav.Resources.GetString(Resource.String.cancellaImpianto),

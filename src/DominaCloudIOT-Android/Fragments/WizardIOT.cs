@@ -162,6 +162,17 @@ namespace DominaCloud.Fragments
         public override void OnDestroyView()
         {
             base.OnDestroyView();
+            timerTentativo.Stop();
+            timerConfigurazione.Stop();
+            timerListaDispositivi.Stop();
+            timerRN.Stop();
+            aveiot.dominaPlus.MessageReceived_iot_VerifyPresenceOf -= myMessageReceived_iot_VerifyPresenceOf;
+            aveiot.dominaPlus.MessageReceived_iot_ConfirmDevice -= myMessageReceived_iot_ConfirmDevice;
+            aveiot.dominaPlus.MessageReceived_iot_FixDeviceAs -= myMessageReceived_iot_FixDeviceAs;
+            aveiot.dominaPlus.MessageReceived_iot_GetDeviceListPartialAnswer -= myMessageReceived_iot_GetDeviceListPartialAnswer;
+            aveiot.dominaPlus.MessageReceived_iot_NotifyConnNotAvailable -= MessageReceived_iot_NotifyConnNotAvailable;
+            aveiot.Handler_SocketMuto -= myMessageReceived_iot_SocketMuto;
+            GlobalValues.HideWait();
             System.Threading.Tasks.Task.Run(() => { Disconnetti(); }).ConfigureAwait(false);
         }
 
@@ -915,7 +926,7 @@ namespace DominaCloud.Fragments
 
 				if (ParNuovoImpianto)
                 {
-                    if (ParDeviceList.Count < 0)
+                    if (ParDeviceList.Count == 0)
                     {
                         lblConfirm.Text = Resources.GetString(Resource.String.wizard_lista_non_trovata);
                     }
@@ -934,7 +945,7 @@ namespace DominaCloud.Fragments
                 }
                 else
                 {
-                    if (ParDeviceList.Count < 0)
+                    if (ParDeviceList.Count == 0)
                     {
                         lblConfirm.Text = Resources.GetString(Resource.String.wizard_lista_non_trovata);
                     }
@@ -1660,16 +1671,7 @@ namespace DominaCloud.Fragments
 				case MeshDevice.ROOT_NODE:
 				case MeshDevice.DEVICE_NODE:
 					{
-						try
-						{
-							((Android.App.Activity)GlobalValues.mainVC).RunOnUiThread(() =>
-							{
-								Thread.Sleep(5000);
-							});
-						}
-						catch (Exception)
-						{
-						}
+						Thread.Sleep(5000);
 
 						Console.WriteLine("Fix Finale:" + e.result);
 						if (e.result)
@@ -1927,6 +1929,7 @@ namespace DominaCloud.Fragments
 					Connect(impianto.ip_address);
 					GlobalValues.mainVC.ClearBackStack();
 				});
+				tcs.SetResult(impianto.ip_address);
 			});
 			builder.SetNegativeButton(Resources.GetString(Resource.String.generic_no), (senderAlert, args) =>
 			{
