@@ -383,10 +383,10 @@ namespace DominaCloud.Tests
 				Do("tap nuovoimpianto");
 				Do("row tabellarigheController 1");
 				Do("type edittext_impianto_nuovo_nome \"Allarme Lago\"");
-				Do("type edittext_impianto_nuovo_password lago2024");
-				Do("type edittext_impianto_nuovo_conferma_password lago2024");
+				Do("type edittext_impianto_nuovo_password lago%2024");
+				Do("type edittext_impianto_nuovo_conferma_password lago%2024");
 				screen = Until(S(Resource.String.result_plan_tipo_result_2), Do("tap button_impianto_nuovo"));
-				lock (Servers.State) code = Servers.State.Plants.Single(p => p.Name == "Allarme Lago" && p.Type == 2).Code;
+				lock (Servers.State) code = Servers.State.Plants.Single(p => p.Name == "Allarme Lago" && p.Type == 2 && p.Password == "lago%2024").Code;
 				Shows("Plant code\\n" + code, screen);
 				Shows(S(Resource.String.result_plan_tipo_result_2), screen);
 			}

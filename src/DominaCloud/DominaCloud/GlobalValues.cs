@@ -336,7 +336,7 @@ namespace DominaCloud
 
             foreach (var entry in data)
             {
-                address = address + entry.Key + "=" + entry.Value + "&";
+                address = address + entry.Key + "=" + Uri.EscapeDataString(entry.Value ?? "") + "&";
             }
 
             var dateTime = DateTime.Now;

@@ -313,8 +313,8 @@ namespace dominacloud_ios.ServiceClasses
         {
             Dictionary<string, string> data = new Dictionary<string, string>
             {
-                { "email", Uri.EscapeDataString(GlobalValues.username ?? "") },
-                { "mac", Uri.EscapeDataString(mac ?? "") }
+                { "email", GlobalValues.username ?? "" },
+                { "mac", mac ?? "" }
             };
             string reply = GlobalValues.sendGetMessageToServer(data, null, GlobalValues.remoteImpiantiIOTRead);
             try
@@ -335,8 +335,6 @@ namespace dominacloud_ios.ServiceClasses
                 { "ssid", plant.Ssid }, { "pwd", plant.Pwd }, { "ip", plant.IpAddress },
                 { "hasRouter", plant.HasRouter ? "1" : "0" }, { "name", plant.NomeImpianto }
             };
-            foreach (string key in data.Keys.ToList())
-                data[key] = Uri.EscapeDataString(data[key] ?? "");
             string reply = GlobalValues.sendGetMessageToServer(data, null, GlobalValues.remoteImpiantiIOTSave);
             try
             {
