@@ -8,7 +8,7 @@ using static DominaCloud.Tests.Steps;
 
 namespace DominaCloud.Tests
 {
-	// The cloud account (J2-J5), notifications and push (J18, J19) and geofencing (J23), driven as a person does.
+	// The cloud account, notifications, push and geofencing, driven as a person does.
 	public class AccountTests
 	{
 		const string Mario = "mario.rossi@example.com";

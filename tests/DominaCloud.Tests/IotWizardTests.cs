@@ -7,7 +7,7 @@ using static DominaCloud.Tests.Steps;
 
 namespace DominaCloud.Tests
 {
-	// The AVE IoT wizards against the device stand-ins: a new plant (J16) and the settings of a saved plant (J17).
+	// The AVE IoT wizards against the device stand-ins: a new plant and the settings of a saved plant.
 	public class IotWizardTests
 	{
 		static string Do(string command) => App.Do(command);
@@ -160,7 +160,7 @@ namespace DominaCloud.Tests
 				Shows("\"ssid\":\"CasaNuova\",\"router\":true", plants);
 				Shows("\"mac\":\"AC:67:B2:00:00:33\",\"uid\":\"A1000033\",\"name\":\"Presa 33\",\"role\":\"N\"", plants);
 
-				// J17 add devices: a factory device joins the saved plant with its network and mesh id.
+				// Add devices: a factory device joins the saved plant with its network and mesh id.
 				Do("back");
 				Shows("CasaNuova", PlantsTab());
 				Do("tap btnSettings");

@@ -10,7 +10,7 @@ using static DominaCloud.Tests.Steps;
 
 namespace DominaCloud.Tests
 {
-	// The plant list and the controllers (J6-J12, J15): opened on the LAN or through the cloud relay, logged in,
+	// The plant list and the controllers: opened on the LAN or through the cloud relay, logged in,
 	// favourite, web view and map, removed, added by address, created in the cloud; driven as a person does.
 	public class PlantsTests
 	{

@@ -11,7 +11,7 @@ using static DominaCloud.Tests.Steps;
 
 namespace DominaCloud.Tests
 {
-	// J1 start, J20 settings tab, J21 IoT options, J24 log viewer.
+	// Start, the settings tab, the IoT options, the log viewer.
 	public class StartTests
 	{
 		static string Token() => Regex.Match(App.Data("shared_prefs/com.google.firebase.messaging.xml"), "name=\"token\">([^<]+)<").Groups[1].Value;
