@@ -187,7 +187,7 @@ namespace DominaCloud.Fragments
             ParIPAddress = aveiot.AVEIotAPIPAddress.TrimEnd();
 
             Android.Views.View view = inflater.Inflate(Resource.Layout.fragment_WizardIOT, container, false);
-            lblTitolo = view.FindViewById<TextView>(Resource.Id.lblTitolo) as TextView;
+            lblTitolo = view.FindViewById<TextView>(Resource.Id.lblTitolo);
             refresher = view.FindViewById<SwipeRefreshLayout>(Resource.Id.rfresher);
             refresher.Refresh += delegate (object sender, EventArgs e)
             {
@@ -979,17 +979,17 @@ namespace DominaCloud.Fragments
 		{
 			Activity.RunOnUiThread(() =>
 			{
-				((View)viewAP).Visibility = ViewStates.Gone;
-				((View)viewWIFI).Visibility = ViewStates.Gone;
-				((View)viewOtherDevice).Visibility = ViewStates.Gone;
-				((View)viewRN).Visibility = ViewStates.Gone;
-				((View)viewListDevice).Visibility = ViewStates.Gone;
-				((View)viewListConfirm).Visibility = ViewStates.Gone;
-				((View)viewRouter).Visibility = ViewStates.Gone;
-				((View)viewSSID).Visibility = ViewStates.Gone;
-				((View)viewFinal).Visibility = ViewStates.Gone;
-                ((View)viewPiuDispositivi).Visibility = ViewStates.Gone;
-                ((View)viewImpiantiEsistenti).Visibility = ViewStates.Gone;
+				viewAP.Visibility = ViewStates.Gone;
+				viewWIFI.Visibility = ViewStates.Gone;
+				viewOtherDevice.Visibility = ViewStates.Gone;
+				viewRN.Visibility = ViewStates.Gone;
+				viewListDevice.Visibility = ViewStates.Gone;
+				viewListConfirm.Visibility = ViewStates.Gone;
+				viewRouter.Visibility = ViewStates.Gone;
+				viewSSID.Visibility = ViewStates.Gone;
+				viewFinal.Visibility = ViewStates.Gone;
+                viewPiuDispositivi.Visibility = ViewStates.Gone;
+                viewImpiantiEsistenti.Visibility = ViewStates.Gone;
 
                 // reimposto il valore del titolo
                 lblTitolo.Text = Resources.GetString(Resource.String.wizard_titolo);
@@ -1032,21 +1032,21 @@ namespace DominaCloud.Fragments
 
                         if (ParNuovoImpianto)
                         {
-                            testoIOT = string.Format((string)(Resources.GetString(Resource.String.wizard_impianto_nuovo)));
+                            testoIOT = string.Format(Resources.GetString(Resource.String.wizard_impianto_nuovo));
 
                         }
                         else
                         {
-							testoIOT = string.Format((string)(Resources.GetString(Resource.String.wizard_impianto_esistente)));							
+							testoIOT = string.Format(Resources.GetString(Resource.String.wizard_impianto_esistente));							
 						}
 						textViewWifiIOT.SetText(Html.FromHtml(testoIOT), TextView.BufferType.Spannable);
                         
-                        ((View)viewWIFI).Visibility = ViewStates.Visible;                        
+                        viewWIFI.Visibility = ViewStates.Visible;                        
 						break;
 
 					case (int)IOTView.ViewOtherDevice: // Ci sono altri dispositivi?
 
-						((View)viewOtherDevice).Visibility = ViewStates.Visible;
+						viewOtherDevice.Visibility = ViewStates.Visible;
 						break;
 
 					case (int)IOTView.ViewRN: // Root Node
@@ -1059,22 +1059,22 @@ namespace DominaCloud.Fragments
 						btnRNNext.Tag = "";
 						SetNextButtonColor(btnRNNext);
 
-						((View)viewRN).Visibility = ViewStates.Visible;
+						viewRN.Visibility = ViewStates.Visible;
 						break;
 
 					case (int)IOTView.ViewListDevice: // Ci sono altri dispositivi oltre al rootnode da aggiungere?
 
-						((View)viewListDevice).Visibility = ViewStates.Visible;
+						viewListDevice.Visibility = ViewStates.Visible;
 						break;
 
 					case (int)IOTView.ViewListConfirm:
 						Comandi(IOTCommand.DeviceList);
-						((View)viewListConfirm).Visibility = ViewStates.Visible;
+						viewListConfirm.Visibility = ViewStates.Visible;
 						break;
 
 
 					case (int)IOTView.ViewRouter: // Router presente?
-						((View)viewRouter).Visibility = ViewStates.Visible;
+						viewRouter.Visibility = ViewStates.Visible;
 						break;
 
 					case (int)IOTView.ViewSSID:
@@ -1111,7 +1111,7 @@ namespace DominaCloud.Fragments
 							btnWifiSelect.Visibility = ViewStates.Gone;
 						}
 
-						((View)viewSSID).Visibility = ViewStates.Visible;
+						viewSSID.Visibility = ViewStates.Visible;
 						break;
 
 					case (int)IOTView.ViewFinal:
@@ -1135,15 +1135,15 @@ namespace DominaCloud.Fragments
 
 						lblFinalError.Text = errore;
 						lblFinalError.Visibility = ViewStates.Gone;
-						((View)viewFinal).Visibility = ViewStates.Visible;
+						viewFinal.Visibility = ViewStates.Visible;
 						break;
 
                     case (int)IOTView.ViewImpiantiEsistenti:
-                        ((View)viewImpiantiEsistenti).Visibility = ViewStates.Visible;
+                        viewImpiantiEsistenti.Visibility = ViewStates.Visible;
                         break;
 
                     case (int)IOTView.ViewImpiantiPiuDispositivi:
-                        ((View)viewPiuDispositivi).Visibility = ViewStates.Visible;
+                        viewPiuDispositivi.Visibility = ViewStates.Visible;
                         break;
 
                 }
@@ -1971,7 +1971,7 @@ namespace DominaCloud.Fragments
 				dialogWifiSelectedSSID = alert.Create();
 			}
 
-			view.FindViewById<ListView>(Resource.Id.dlgWifiListSSID).Adapter = (Android.Widget.IListAdapter)adapter;
+			view.FindViewById<ListView>(Resource.Id.dlgWifiListSSID).Adapter = adapter;
 
 			dialogWifiSelectedSSID.Show();
 
