@@ -1564,8 +1564,7 @@ namespace DominaCloud.Fragments
 			string smin = now.Minute.ToString("x02");
 			string ssec = now.Second.ToString("x02");
 
-			string MeshId = ssec + ":" + smin + ":" + shour + macAddr.Substring(8);
-			return MeshId;
+			return ssec + ":" + smin + ":" + shour + macAddr.Substring(8);
 		}
 
 		public bool NuovoTentativo()
