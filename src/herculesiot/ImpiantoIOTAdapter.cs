@@ -36,7 +36,7 @@ namespace DominaCloud
         public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
         {
             UDPReponse iot = impianti[position];
-            if (holder as WizardImpiantoDialogHolder is WizardImpiantoDialogHolder viewHolder)
+            if (holder is WizardImpiantoDialogHolder viewHolder)
             {
                 viewHolder.Nome.Text =  iot.nome;
                 viewHolder.Info.Text = "IP: " + iot.ip_address + " Mac:"+iot.mac;

@@ -36,7 +36,7 @@ namespace DominaCloud
 
             int resourceId = (int)typeof(Resource.Drawable).GetField(item["immagine"]).GetValue(null);
 
-            if (holder as NuovoImpiantoViewHolder is NuovoImpiantoViewHolder viewHolder)
+            if (holder is NuovoImpiantoViewHolder viewHolder)
             {
                 _reOrderViewHolder = viewHolder;
 

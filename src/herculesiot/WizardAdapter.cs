@@ -52,7 +52,7 @@ namespace DominaCloud
         public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
         {
             IoTDevice item = (IoTDevice)devices[position];
-            if (holder as WizardViewHolder is WizardViewHolder viewHolder)
+            if (holder is WizardViewHolder viewHolder)
             {
 
                 viewHolder.ItemView.Tag = position;
@@ -113,7 +113,7 @@ namespace DominaCloud
             { // start task to delay our work
                 Thread.Sleep(4000);
                 // you can't update the UI from background tasks
-                ((Activity)GlobalValues.mainVC).RunOnUiThread(() =>
+                GlobalValues.mainVC.RunOnUiThread(() =>
                 {
                     btn.SetBackgroundResource(Resource.Drawable.settingsidentifybutton);
                     btn.Enabled = true;
@@ -144,10 +144,10 @@ namespace DominaCloud
             var et = new EditText(activity);
             et.SetText(item.Name, TextView.BufferType.Editable);
 
-            AlertDialog.Builder alert = new AlertDialog.Builder((Context)activity);
+            AlertDialog.Builder alert = new AlertDialog.Builder(activity);
             alert.SetTitle(GlobalValues.mainVC.Resources.GetString(Resource.String.requestinsertnameplace));
             alert.SetView(et);
-            alert.SetPositiveButton(((Context)activity).Resources.GetString(Resource.String.save), (senderAlert, args) =>
+            alert.SetPositiveButton(activity.Resources.GetString(Resource.String.save), (senderAlert, args) =>
             {
 
                 string str = et.Text.Trim();
@@ -164,7 +164,7 @@ namespace DominaCloud
 
                 }
             });
-            alert.SetNegativeButton(((Context)activity).Resources.GetString(Resource.String.cancel), (senderAlert, args) => { });
+            alert.SetNegativeButton(activity.Resources.GetString(Resource.String.cancel), (senderAlert, args) => { });
             alert.Show();
             et.RequestFocus();
 

@@ -41,7 +41,7 @@ namespace DominaCloud
         public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
         {
             deviceInfoIOT iot = impianti[position];
-            if (holder as WizardImpiantoEsistenteViewHolder is WizardImpiantoEsistenteViewHolder viewHolder)
+            if (holder is WizardImpiantoEsistenteViewHolder viewHolder)
             {
                 viewHolder.SSID.Text = iot.Ssid;
                 viewHolder.Info.Text = (iot.HasRouter ? "Router SI" : "Router NO") + " - MeshID: " + iot.MeshID + " + IP: " + iot.IpAddress;

@@ -966,7 +966,7 @@ public class WizardRouterIOT : AndroidX.Fragment.App.Fragment
             }
          
 
-            ((ListView)view.FindViewById<ListView>(Resource.Id.WifiSelect)).Adapter = adapter;
+            view.FindViewById<ListView>(Resource.Id.WifiSelect).Adapter = adapter;
             dialogWifiSelectedSSID.Show();
 
 
