@@ -28,8 +28,7 @@ namespace DominaCloud
         {
             var layoutView = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.wizard_impianto_row, parent, false);
 
-            RecyclerView.ViewHolder headunit_esistenti = new WizardImpiantoDialogHolder(layoutView);
-            return headunit_esistenti;
+            return new WizardImpiantoDialogHolder(layoutView);
         }
 
         // Replace the contents of a view (invoked by the layout manager)
