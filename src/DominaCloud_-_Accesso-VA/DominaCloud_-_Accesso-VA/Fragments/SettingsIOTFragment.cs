@@ -294,8 +294,8 @@ namespace DominaCloud.Fragments
             else
             {
 
-                Boolean value = aveiot.ConnectEvent(ipAddress, 4000);
-                if (value)
+                Boolean connected = aveiot.ConnectEvent(ipAddress, 4000);
+                if (connected)
                 {
                     System.Console.WriteLine("CONNECTED");
                     if (bSetNomeImpianto)
