@@ -61,7 +61,7 @@ namespace DominaCloud
             group_mode.CheckedChange += (object sender, CompoundButton.CheckedChangeEventArgs e) =>
             {
                 GroupModeChoose.Visibility = (group_mode.Checked ? ViewStates.Visible : ViewStates.Gone);
-                GlobalValues.groupMode = group_mode.Checked ? 1:0;
+                GlobalValues.groupMode = group_mode.Checked ? (int)IOTGroupMode.JOLLY:0;
                 GlobalValues.saveOptions();
                 setGroupModeTitle();
             };

@@ -226,7 +226,7 @@ namespace dominacloud_ios.ServiceClasses
             System.Net.CookieContainer cookies = new System.Net.CookieContainer();
             if (address == null && plantCode != null && new ReachabilityHelper().isOnline)
             {
-                deviceInfo plant = new deviceInfo() { MACAddress = mac, Impianto = plantCode, type = 3, canRemoteConnect = true };
+                deviceInfo plant = new deviceInfo() { MACAddress = mac, Impianto = plantCode, type = DeviceType.Locale, canRemoteConnect = true };
                 try
                 {
                     cookies = ConnectionSupport.getCookie(plant, true);
