@@ -28,15 +28,14 @@ namespace DominaCloud
         {
             var layoutView = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.wizard_impianto_row, parent, false);
 
-            RecyclerView.ViewHolder headunit_esistenti = new WizardImpiantoDialogHolder(layoutView);
-            return headunit_esistenti;
+            return new WizardImpiantoDialogHolder(layoutView);
         }
 
         // Replace the contents of a view (invoked by the layout manager)
         public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
         {
             UDPReponse iot = impianti[position];
-            if (holder as WizardImpiantoDialogHolder is WizardImpiantoDialogHolder viewHolder)
+            if (holder is WizardImpiantoDialogHolder viewHolder)
             {
                 viewHolder.Nome.Text =  iot.nome;
                 viewHolder.Info.Text = "IP: " + iot.ip_address + " Mac:"+iot.mac;
