@@ -456,7 +456,7 @@ namespace DominaCloud
                 return;
             SupportFragmentManager.BeginTransaction()
                          .Replace(Resource.Id.content, fragment)
-                         .SetTransition((int)AndroidX.Fragment.App.FragmentTransaction.TransitFragmentFade)
+                         .SetTransition(AndroidX.Fragment.App.FragmentTransaction.TransitFragmentFade)
                          .Commit();
             if (oldFragment != null)
             {
@@ -546,9 +546,7 @@ namespace DominaCloud
 
         private AndroidX.Fragment.App.Fragment framentVisibileTag()
         {
-            var fm = SupportFragmentManager.FindFragmentById(Resource.Id.content);
-           
-            return fm;
+            return SupportFragmentManager.FindFragmentById(Resource.Id.content);
         }
 
         public void DismissKeyboard()

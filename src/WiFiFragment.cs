@@ -302,9 +302,7 @@ namespace DominaCloud
 			UdpClient client = new UdpClient();
 			client.Client.ReceiveTimeout = 5000;
 
-			int local_port = remotePort;
-
-			IPEndPoint destination_group = new IPEndPoint(IPAddress.Parse(multicastaddress), local_port);
+			IPEndPoint destination_group = new IPEndPoint(IPAddress.Parse(multicastaddress), remotePort);
 
 			/* Send "PDU" */
 			List<UDPReponse> res = new List<UDPReponse>();

@@ -86,8 +86,7 @@ namespace DominaCloud
 				var binForm = new BinaryFormatter();
 				memStream.Write(arrBytes, 0, arrBytes.Length);
 				memStream.Seek(0, SeekOrigin.Begin);
-				var obj = binForm.Deserialize(memStream);
-				return obj;
+				return binForm.Deserialize(memStream);
 			}
 		}
 

@@ -18,16 +18,14 @@ namespace DominaCloud
 		{
 			cookies = new CookieContainer();
 			var androidHandler = new AndroidClientHandler { CookieContainer = cookies };
-			var handler = androidHandler;
-			_client = new HttpClient(handler);
+			_client = new HttpClient(androidHandler);
 		}
 
 		public WebInterface(CookieContainer container)
 		{
 			cookies = container;
 			var androidHandler = new AndroidClientHandler { CookieContainer = cookies };
-			var handler = androidHandler;
-			_client = new HttpClient(handler);
+			_client = new HttpClient(androidHandler);
 		}
 
 

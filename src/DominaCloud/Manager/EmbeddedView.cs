@@ -157,8 +157,7 @@ namespace DominaCloud
             }
             else
             {
-                var ret = string.Compare(current_version, firstVersionCode());
-                if (ret < 0)
+                if (string.Compare(current_version, firstVersionCode()) < 0)
                 {
                     current_version = firstVersionCode();
                 }
