@@ -197,7 +197,7 @@ namespace DominaCloud
 						{
 							CookieContainer container = ConnectionSupport.getCookie(dev);
 							GlobalValues.mainVC.loadingOverlay2.Visibility = ViewStates.Visible;
-							if (dev.type == 3)
+							if (dev.type == DeviceType.Locale)
 							{
 								await ConnectToIOTDevice(dev.LocalIpAddress, dev.MACAddress, dev.Impianto);
 							}
@@ -354,7 +354,7 @@ namespace DominaCloud
 
 		public static bool isTypeOk(int dbtype, int remotetype)
 		{
-			if (dbtype == 1 && remotetype != 2)
+			if (dbtype == DeviceType.Domotica && remotetype != DeviceType.Antifurto)
 				return true;
 			return dbtype == remotetype;
 		}
@@ -549,7 +549,7 @@ namespace DominaCloud
 					{
 						var dev = new deviceInfo() { LocalIpAddress = ipadd, MACAddress = arr[0], type = Int32.Parse(arr[1]) };
 
-						if (((dev.type == 0 || dev.type == 1) && type_device == 1) || (dev.type == 2 && type_device == 2))
+						if (((dev.type == 0 || dev.type == DeviceType.Domotica) && type_device == DeviceType.Domotica) || (dev.type == DeviceType.Antifurto && type_device == DeviceType.Antifurto))
 						{
 							var addressbook = AddressBookManager.GetAddressBook();
 							if (addressbook.Any(x => (x.MACAddress == dev.MACAddress)))
@@ -612,7 +612,7 @@ namespace DominaCloud
 		{
 			string ipToUse = remote ? addev.remoteUrl : addev.LocalIpAddress;
 
-			if (addev.type == 2)
+			if (addev.type == DeviceType.Antifurto)
 			{
 				String cookies = "";
 				Dictionary<KeyValuePair<String, String>, KeyValuePair<String, String>> cookieDict = new Dictionary<KeyValuePair<String, String>, KeyValuePair<String, String>>();
@@ -638,7 +638,7 @@ namespace DominaCloud
 				wIntent.PutExtra("url", getHomeUrl(ipToUse, addev.type));
 				wIntent.PutExtra("lat", addev.Latitude);
 				wIntent.PutExtra("lon", addev.Longitude);
-				wIntent.PutExtra("map", addev.type == 3);
+				wIntent.PutExtra("map", addev.type == DeviceType.Locale);
 				nav.StartActivity(wIntent);
 				if (!(nav is TabbedActivity))
 					((Activity)nav).Finish();
@@ -680,7 +680,7 @@ namespace DominaCloud
 				wIntent.PutExtra("cookiesdict", cookieDict.ToByteArray());
 				wIntent.PutExtra("lat", addev.Latitude);
 				wIntent.PutExtra("lon", addev.Longitude);
-				wIntent.PutExtra("map", addev.type == 3);
+				wIntent.PutExtra("map", addev.type == DeviceType.Locale);
 				nav.StartActivity(wIntent);
 				if (!(nav is TabbedActivity))
 					((Activity)nav).Finish();

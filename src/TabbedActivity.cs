@@ -555,7 +555,7 @@ namespace DominaCloud
             if (view != null)
             {
                 var imm = (InputMethodManager)GetSystemService(Context.InputMethodService);
-                imm.HideSoftInputFromWindow(view.WindowToken, 0);
+                imm.HideSoftInputFromWindow(view.WindowToken, HideSoftInputFlags.None);
             }
         }
 

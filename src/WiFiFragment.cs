@@ -97,12 +97,12 @@ namespace DominaCloud
 
 			button_domotica.Click += (a, b) =>
 			{
-				OpenDialogIpAddress(1);
+				OpenDialogIpAddress(DeviceType.Domotica);
 			};
 
             button_antifurto.Click += (a, b) =>
             {
-                OpenDialogIpAddress(2);
+                OpenDialogIpAddress(DeviceType.Antifurto);
             };
 
             button_locale.Click += (a, b) =>
@@ -115,7 +115,7 @@ namespace DominaCloud
                 }
                 else
                 {
-                    OpenDialogIpAddress(3);
+                    OpenDialogIpAddress(DeviceType.Locale);
                 }
             };
 
@@ -143,9 +143,9 @@ namespace DominaCloud
 
 			AlertDialog.Builder alert = new AlertDialog.Builder(Activity);
 			string title = txt_domotica.Text;
-			if (type == 2)
+			if (type == DeviceType.Antifurto)
 				title = txt_antifurto.Text;
-			else if (type == 3)
+			else if (type == DeviceType.Locale)
 				title = txt_locale.Text;
 			alert.SetTitle((title));
 			alert.SetView(et);
@@ -166,15 +166,15 @@ namespace DominaCloud
 		public void Connect(int type, string ip_address)
 		{
 			setIPAddressByType(type, ip_address);
-			if (type == 1) //DOMOTICA
+			if (type == DeviceType.Domotica) //DOMOTICA
 			{
 				ConnectionSupport.doConnect(Loading, ip_address, Activity, type);
 			}
-            else if(type == 2)
+            else if(type == DeviceType.Antifurto)
             {
                 ConnectionSupport.doConnect(Loading, ip_address, Activity, type);
             }
-            else if (type == 3) //LOCALIZZAZIONE
+            else if (type == DeviceType.Locale) //LOCALIZZAZIONE
 			{
 
                 presenzaInAttesa = 1;
@@ -207,11 +207,11 @@ namespace DominaCloud
 				Preferences.PreferenceManager.GetDefaultSharedPreferences(Activity);
 			var editor = prefs.Edit();
 
-			if (type == 1)
+			if (type == DeviceType.Domotica)
 				return prefs.GetString("directConnectionDomoticaIp", GlobalValues.directConnectionDomoticaIp);
-			else if (type == 2)
+			else if (type == DeviceType.Antifurto)
 				return prefs.GetString("directConnectionAntifurtoIp", GlobalValues.directConnectionAntifurtoIp);
-			else if (type == 3)
+			else if (type == DeviceType.Locale)
 				return prefs.GetString("directConnectionLocaleIp", GlobalValues.directConnectionLocaleIp);
 			return "";
 		}
@@ -222,11 +222,11 @@ namespace DominaCloud
 				Preferences.PreferenceManager.GetDefaultSharedPreferences(Activity);
 			var editor = prefs.Edit();
 
-			if (type == 1)
+			if (type == DeviceType.Domotica)
 				editor.PutString("directConnectionDomoticaIp", ipaddress);
-			else if (type == 2)
+			else if (type == DeviceType.Antifurto)
                 editor.PutString("directConnectionAntifurtoIp", ipaddress);
-			else if (type == 3)
+			else if (type == DeviceType.Locale)
 				editor.PutString("directConnectionLocaleIp", ipaddress);
 			editor.Commit();
 		}
@@ -435,7 +435,7 @@ namespace DominaCloud
 			Activity.RunOnUiThread(() =>
 			{
 				if (ip_address == null)
-					ip_address = getIPAddressByType(3);
+					ip_address = getIPAddressByType(DeviceType.Locale);
 
 				ConnectionSupport.doConnectLocale(ip_address, new CookieContainer(), Activity);
 			});

@@ -51,12 +51,12 @@ namespace DominaCloud
 
         public bool isLocaleSalvatodaRicerca ()
 		{
-			return ((type == 3) && (password == null));
+			return ((type == DeviceType.Locale) && (password == null));
 		}
 
 		public bool isLocaleCompleto ()
 		{
-			return ((type == 3) && (password != null));
+			return ((type == DeviceType.Locale) && (password != null));
 		}
 
 	}
