@@ -519,9 +519,9 @@ namespace DominaCloud
 		public static bool FindImpianto(List<deviceInfo> devices, string codeSearch)
 		{
 
-			foreach (deviceInfo person in devices)
+			foreach (deviceInfo device in devices)
 			{
-				if (person.Impianto.Equals(codeSearch))
+				if (device.Impianto.Equals(codeSearch))
 				{
 					return true;
 				}
@@ -716,13 +716,13 @@ namespace DominaCloud
 
 		}
 
-		public static bool isValidHost(string val)
+		public static bool isValidHost(string address)
 		{
 			Uri uriResult;
-			bool result = Uri.TryCreate(val, UriKind.Absolute, out uriResult) && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
-			bool result2 = Uri.TryCreate("http://" + val, UriKind.Absolute, out uriResult) && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
+			bool result = Uri.TryCreate(address, UriKind.Absolute, out uriResult) && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
+			bool result2 = Uri.TryCreate("http://" + address, UriKind.Absolute, out uriResult) && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
 			IPAddress outIP;
-			bool result3 = IPAddress.TryParse(val, out outIP);
+			bool result3 = IPAddress.TryParse(address, out outIP);
 			return result || result2 || result3;
 		}
 

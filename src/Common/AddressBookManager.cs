@@ -177,18 +177,18 @@ namespace DominaCloud
 
 				if (result != null)
 				{
-					foreach (var u in result)
+					foreach (var device in result)
 					{
 						try
 						{
-							if (u.Ssid != null)
+							if (device.Ssid != null)
 							{
-								u.Ssid = dominacloud_ios.ServiceClasses.AveIOT.decipherData(u.Ssid);
+								device.Ssid = dominacloud_ios.ServiceClasses.AveIOT.decipherData(device.Ssid);
 							}
 
-							if (u.Pwd != null)
+							if (device.Pwd != null)
 							{
-								u.Pwd = dominacloud_ios.ServiceClasses.AveIOT.decipherData(u.Pwd);
+								device.Pwd = dominacloud_ios.ServiceClasses.AveIOT.decipherData(device.Pwd);
 							}
 						}
 						catch (Exception)
@@ -218,16 +218,16 @@ namespace DominaCloud
 		{
 			// encrypt anyway, on a copy: the caller's list keeps its plain values
 			devs = Deserialize<List<deviceInfoIOT>>(Serialize(devs));
-			foreach (var w in devs)
+			foreach (var device in devs)
 			{
-				if (w.Ssid != null) 
+				if (device.Ssid != null) 
 				{
-					w.Ssid = dominacloud_ios.ServiceClasses.AveIOT.generateEncryptedData(w.Ssid);
+					device.Ssid = dominacloud_ios.ServiceClasses.AveIOT.generateEncryptedData(device.Ssid);
  				}
 
-				if (w.Pwd != null)
+				if (device.Pwd != null)
 				{
-					w.Pwd = dominacloud_ios.ServiceClasses.AveIOT.generateEncryptedData(w.Pwd);
+					device.Pwd = dominacloud_ios.ServiceClasses.AveIOT.generateEncryptedData(device.Pwd);
 				}
 			}
 

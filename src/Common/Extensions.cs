@@ -14,11 +14,11 @@ namespace DominaCloud
 {
 	public static class extensions
 	{
-		public static string sha256(this string randomString)
+		public static string sha256(this string text)
 		{
 			var crypt = new SHA256Managed();
 			var hash = new StringBuilder();
-			byte[] crypto = crypt.ComputeHash(Encoding.UTF8.GetBytes(randomString));
+			byte[] crypto = crypt.ComputeHash(Encoding.UTF8.GetBytes(text));
 			foreach (byte theByte in crypto)
 			{
 				hash.Append(theByte.ToString("x2"));
@@ -49,16 +49,15 @@ namespace DominaCloud
 				policy.Execute(() =>
 				{
 					cookies.Clear();
-					foreach (DictionaryEntry e in domains)
+					foreach (DictionaryEntry domain in domains)
 					{
-						var c = e.Value.GetType().GetField("m_list", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(e.Value);
-						var cc = (SortedList)c;
-						foreach (var f in cc)
+						var pathList = (SortedList)domain.Value.GetType().GetField("m_list", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(domain.Value);
+						foreach (var pathEntry in pathList)
 						{
-							var g = (CookieCollection)((DictionaryEntry)f).Value;
-							foreach (Cookie h in g)
+							var pathCookies = (CookieCollection)((DictionaryEntry)pathEntry).Value;
+							foreach (Cookie cookie in pathCookies)
 							{
-								cookies.Add(h);
+								cookies.Add(cookie);
 							}
 						}
 					}
