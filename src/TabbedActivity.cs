@@ -456,7 +456,7 @@ namespace DominaCloud
                 return;
             SupportFragmentManager.BeginTransaction()
                          .Replace(Resource.Id.content, fragment)
-                         .SetTransition((int)AndroidX.Fragment.App.FragmentTransaction.TransitFragmentFade)
+                         .SetTransition(AndroidX.Fragment.App.FragmentTransaction.TransitFragmentFade)
                          .Commit();
             if (oldFragment != null)
             {
@@ -546,9 +546,7 @@ namespace DominaCloud
 
         private AndroidX.Fragment.App.Fragment framentVisibileTag()
         {
-            var fm = SupportFragmentManager.FindFragmentById(Resource.Id.content);
-           
-            return fm;
+            return SupportFragmentManager.FindFragmentById(Resource.Id.content);
         }
 
         public void DismissKeyboard()
@@ -557,7 +555,7 @@ namespace DominaCloud
             if (view != null)
             {
                 var imm = (InputMethodManager)GetSystemService(Context.InputMethodService);
-                imm.HideSoftInputFromWindow(view.WindowToken, 0);
+                imm.HideSoftInputFromWindow(view.WindowToken, HideSoftInputFlags.None);
             }
         }
 
