@@ -309,7 +309,7 @@ namespace DominaCloud
             alert.SetPositiveButton(dialogPositiveBtnLabel, (senderAlert, args) =>
             {
 
-                ((Activity)GlobalValues.mainVC).RunOnUiThread(() =>
+                GlobalValues.mainVC.RunOnUiThread(() =>
                 {
                     List<deviceInfoIOT> res = AddressBookManager.GetIOTBook();
                     if (res.Exists(x => x.RNMac == dev.MACAddress))

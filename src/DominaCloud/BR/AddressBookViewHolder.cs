@@ -149,9 +149,9 @@ namespace DominaCloud
                 builder.SetMessage(GlobalValues.mainVC.Resources.GetString(resource));
                 builder.SetPositiveButton(
                     "OK",
-                    (EventHandler<DialogClickEventArgs>)((senderAlert, args) =>
+                    (senderAlert, args) =>
                     {
-                    })
+                    }
                 );
                 builder.Show();
             });

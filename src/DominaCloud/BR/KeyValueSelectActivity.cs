@@ -31,7 +31,7 @@ namespace DominaCloud
             }
 
             var adapterS = new KeyValueAdapter(type, this);
-            ((AdapterView<IListAdapter>)list).Adapter = adapterS;
+            list.Adapter = adapterS;
             adapterS.ItemSelected += delegate (object parent, System.EventArgs args)
             {
                 Finish();

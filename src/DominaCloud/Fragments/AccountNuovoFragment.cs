@@ -51,7 +51,7 @@ namespace DominaCloud.Fragments
             webview.Settings.DomStorageEnabled = true;
 
             string myHtmlString = "<html><style type=\"text/css\">body{font-size:12px;color:#000000;background-color:#dddddd;}</style><body>";
-            myHtmlString += ((Context)GlobalValues.mainVC).GetString(Resource.String.loadingtarrif);
+            myHtmlString += GlobalValues.mainVC.GetString(Resource.String.loadingtarrif);
             myHtmlString += "</body></html>";
             webview.LoadDataWithBaseURL(null, myHtmlString, "text/html", "utf8", null);
 
