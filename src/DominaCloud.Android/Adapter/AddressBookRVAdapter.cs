@@ -30,11 +30,9 @@ namespace DominaCloud
 
         public override RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType)
         {
-            int resId = Resource.Layout.rv_item_new_design;
-            View itemView = LayoutInflater.From(parent.Context).Inflate(resId, parent, false);
+            View itemView = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.rv_item_new_design, parent, false);
 
-            RecyclerView.ViewHolder h = new AddressBookViewHolder(itemView);
-            return h;
+            return new AddressBookViewHolder(itemView);
         }
 
         public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)

@@ -31,8 +31,7 @@ namespace DominaCloud
         {
             View itemView = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.log_viewholder_itemlist, parent, false);      
 
-            RecyclerView.ViewHolder h = new LogViewHolder(itemView);
-            return h;
+            return new LogViewHolder(itemView);
         }
 
         public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)

@@ -338,9 +338,7 @@ namespace DominaCloud
         {
             _ = Task.Run(async () =>
             {
-                var result1 = AveIOT.SaveIOTCloudData(iot);
-
-                if (result1)
+                if (AveIOT.SaveIOTCloudData(iot))
                 {
                     var iotlist = AddressBookManager.GetIOTBook();
                     deviceInfoIOT di = iotlist.Find(x => (x.MeshID ==iot.MeshID));

@@ -104,8 +104,7 @@ namespace DominaCloud
         public override RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent, int viewType)
         {
             View itemView = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.notifications_item, parent, false);
-            var viewHolder = new NotificationsViewHolder(itemView);
-            return viewHolder;
+            return new NotificationsViewHolder(itemView);
         }
 
 
