@@ -61,7 +61,7 @@ namespace DominaCloud
 				if (e.ActionId == Android.Views.InputMethods.ImeAction.Done){
 					btnLogin.PerformClick();
 					InputMethodManager inputManager = (InputMethodManager)Context.GetSystemService(Context.InputMethodService);
-					inputManager.HideSoftInputFromWindow(txtPassword.WindowToken, 0);
+					inputManager.HideSoftInputFromWindow(txtPassword.WindowToken, HideSoftInputFlags.None);
 				} else {
 					e.Handled = false; // Very important for the other fields to work properly!
 				}
