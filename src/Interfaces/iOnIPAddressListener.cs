@@ -2,6 +2,6 @@ namespace DominaCloud
 {
     public interface iOnIOTIpAddressListener
     {
-        void onIdentifyIPAddress(string macAddress, bool isCloud);
+        void onIdentifyIPAddress(string ipAddress, bool isCloud);
     }
 }

@@ -79,8 +79,8 @@ namespace DominaCloud
                 //Device IOT
                 if (pst.Impianto == null)
                 {
-                    var e = Connectivity.ConnectionProfiles;
-                    if (!e.Contains(ConnectionProfile.WiFi))
+                    var profiles = Connectivity.ConnectionProfiles;
+                    if (!profiles.Contains(ConnectionProfile.WiFi))
                     {
                         ErroreWifiNonTrovate();
                         return;

@@ -47,11 +47,11 @@ namespace DominaCloud
             var privacy = view.FindViewById<TextView>(Resource.Id.privacy);
 
             var log = view.FindViewById<RelativeLayout>(Resource.Id.logRow);
-            var version2 = view.FindViewById<RelativeLayout>(Resource.Id.versionRow);
+            var versionRow = view.FindViewById<RelativeLayout>(Resource.Id.versionRow);
             var row = view.FindViewById<RelativeLayout>(Resource.Id.groupRow);
             var selectLang = view.FindViewById<RelativeLayout>(Resource.Id.selectLangRow);
 
-            version2.Visibility = log.Visibility = GlobalValues.debugMode ? ViewStates.Visible : ViewStates.Gone;
+            versionRow.Visibility = log.Visibility = GlobalValues.debugMode ? ViewStates.Visible : ViewStates.Gone;
 
             version.Text = GlobalValues.version + " - " + EmbeddedView.getEmbedVersion();
             language.Text = LanguageHelper.supportedLanguages.First(x => x.Key == GlobalValues.selectedLanguage).Value;

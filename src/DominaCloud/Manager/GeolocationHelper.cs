@@ -56,19 +56,19 @@ namespace DominaCloud
             }
         }
 
-        public static void startMonitoringAllRegions(List<deviceInfo> di)
+        public static void startMonitoringAllRegions(List<deviceInfo> devices)
         {
             System.Console.WriteLine("Checking for all regions to monitor...");
             try
             {
                 List<IGeofence> mGeofencesList = new List<IGeofence>();
-                 foreach (deviceInfo x in di)
+                 foreach (deviceInfo device in devices)
                 {
                     mGeofencesList.Add(new Android.Gms.Location.GeofenceBuilder()
-                      .SetRequestId(x.MACAddress)
+                      .SetRequestId(device.MACAddress)
                       .SetCircularRegion(
-                               (double)x.Latitude,
-                               (double)x.Longitude,
+                               (double)device.Latitude,
+                               (double)device.Longitude,
                               200f
                       ).SetExpirationDuration(Geofence.NeverExpire)
                         .SetTransitionTypes(Geofence.GeofenceTransitionEnter | Geofence.GeofenceTransitionExit)

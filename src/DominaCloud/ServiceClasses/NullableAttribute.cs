@@ -10,14 +10,14 @@ namespace System.Runtime.CompilerServices
 	internal sealed partial class NullableAttribute : Attribute
 	{
 		public readonly byte[] NullableFlags;
-		public NullableAttribute(byte a)
+		public NullableAttribute(byte value)
 		{
-			NullableFlags = new[] { a };
+			NullableFlags = new[] { value };
 		}
 
-		public NullableAttribute(byte[] a)
+		public NullableAttribute(byte[] value)
 		{
-			NullableFlags = a;
+			NullableFlags = value;
 		}
 	}
 }

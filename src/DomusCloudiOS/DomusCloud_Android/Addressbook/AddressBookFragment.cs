@@ -243,9 +243,9 @@ namespace DominaCloud
 
             GlobalValues.ramDevices.Clear();
 
-            foreach (deviceInfo a in locAB)
+            foreach (deviceInfo dev in locAB)
             {
-                GlobalValues.ramDevices.Add(a);
+                GlobalValues.ramDevices.Add(dev);
             }
             this.Activity.RunOnUiThread(() =>
             {
