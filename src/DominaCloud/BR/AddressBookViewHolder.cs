@@ -79,8 +79,8 @@ namespace DominaCloud
                 //Device IOT
                 if (pst.Impianto == null)
                 {
-                    var e = Connectivity.ConnectionProfiles;
-                    if (!e.Contains(ConnectionProfile.WiFi))
+                    var profiles = Connectivity.ConnectionProfiles;
+                    if (!profiles.Contains(ConnectionProfile.WiFi))
                     {
                         ErroreWifiNonTrovate();
                         return;
@@ -149,9 +149,9 @@ namespace DominaCloud
                 builder.SetMessage(GlobalValues.mainVC.Resources.GetString(resource));
                 builder.SetPositiveButton(
                     "OK",
-                    (EventHandler<DialogClickEventArgs>)((senderAlert, args) =>
+                    (senderAlert, args) =>
                     {
-                    })
+                    }
                 );
                 builder.Show();
             });

@@ -243,9 +243,9 @@ namespace DominaCloud
 
             GlobalValues.ramDevices.Clear();
 
-            foreach (deviceInfo a in locAB)
+            foreach (deviceInfo dev in locAB)
             {
-                GlobalValues.ramDevices.Add(a);
+                GlobalValues.ramDevices.Add(dev);
             }
             this.Activity.RunOnUiThread(() =>
             {
@@ -338,9 +338,7 @@ namespace DominaCloud
         {
             _ = Task.Run(async () =>
             {
-                var result1 = AveIOT.SaveIOTCloudData(iot);
-
-                if (result1)
+                if (AveIOT.SaveIOTCloudData(iot))
                 {
                     var iotlist = AddressBookManager.GetIOTBook();
                     deviceInfoIOT di = iotlist.Find(x => (x.MeshID ==iot.MeshID));
