@@ -235,24 +235,24 @@ namespace DominaCloud
 			aveIOT.OpenIOTCheck(ip_address, MACAddress, impianto);
 		}
 
-		public static CookieContainer getCookie(deviceInfo pst, bool force_remote = false)
+		public static CookieContainer getCookie(deviceInfo device, bool force_remote = false)
 		{
-			if (pst == null)
+			if (device == null)
 				return new CookieContainer();
 			if (GlobalValues.rh.isWifi == false || force_remote == true)
 			{
 				if (GlobalValues.useNewServer == false)
 				{
-					if (String.IsNullOrEmpty(pst.remoteUrl))
+					if (String.IsNullOrEmpty(device.remoteUrl))
 					{
-						pst.remoteUrl = GetRemoteUrl(pst.MACAddress);
+						device.remoteUrl = GetRemoteUrl(device.MACAddress);
 					}
 					return new CookieContainer();
 				}
 				else
 				{
-					CookieContainer container = GetCookieContainer(pst.Impianto);
-					pst.remoteUrl = "https://" + GlobalValues.connectionHost + "/access";
+					CookieContainer container = GetCookieContainer(device.Impianto);
+					device.remoteUrl = "https://" + GlobalValues.connectionHost + "/access";
 					return container;
 				}
 			}
@@ -264,7 +264,7 @@ namespace DominaCloud
 				}
 				else
 				{
-					CookieContainer container = GetCookieContainer(pst.Impianto);
+					CookieContainer container = GetCookieContainer(device.Impianto);
 					return container;
 				}
 			}

@@ -58,7 +58,7 @@ namespace DominaCloud
 
             //Associazione dei dati allo ViewHolder
 
-            h.pst = di;
+            h.device = di;
 
             if (devices[position].MACAddress == null) {
                 h.Cell.SetBackgroundDrawable(GlobalValues.mainVC.Resources.GetDrawable(Resource.Drawable.CustomCellCalledDevice));
@@ -90,7 +90,7 @@ namespace DominaCloud
             else h.Geoloc.SetImageDrawable(GlobalValues.mainVC.Resources.GetDrawable(Resource.Drawable.new_geo_icona_off));
 
             //Il wifi non puo essere geolocalizzato
-            if (devices[position].type == 2 || devices[position].type == 3)
+            if (devices[position].type == DeviceType.Antifurto || devices[position].type == DeviceType.Locale)
             {
                 h.Geoloc.Visibility = ViewStates.Invisible;
             }
@@ -102,7 +102,7 @@ namespace DominaCloud
             h.NoAddressIP.Visibility = ViewStates.Gone;
             h.Trash.Visibility = ViewStates.Gone;
 
-            if (devices[position].type == 3)
+            if (devices[position].type == DeviceType.Locale)
             {
                 h.Settings.Visibility = ViewStates.Visible;
                 //esiste l'impianto collegato, altrimenti si tratta di un controller non ancora configurato
@@ -168,7 +168,7 @@ namespace DominaCloud
             
             bool isFavourite = ConnectionSupport.isFavourite(devices[position].MACAddress);
 
-            if ((devices[position].password == null && devices[position].type != 3) || (!GlobalValues.loggedIn))
+            if ((devices[position].password == null && devices[position].type != DeviceType.Locale) || (!GlobalValues.loggedIn))
             {
                 h.Favourite.Visibility = ViewStates.Invisible;
                 if (isFavourite) ConnectionSupport.setFavourite(null);
@@ -245,7 +245,7 @@ namespace DominaCloud
 
                 }
             }
-            if (devices[position].type == 3 && devices[position].Impianto == null)
+            if (devices[position].type == DeviceType.Locale && devices[position].Impianto == null)
             { //router non configurato
                 h.Cloud.Visibility = ViewStates.Gone;
                 h.Notifications.Visibility = ViewStates.Gone;

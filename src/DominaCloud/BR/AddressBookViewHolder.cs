@@ -32,7 +32,7 @@ namespace DominaCloud
         public RelativeLayout PanelContainer { get; private set; }
         public LinearLayout MasterLayout { get; private set; }
 
-        public deviceInfo pst;
+        public deviceInfo device;
         public deviceInfo deviceSelected;
         public LinearLayout Cell { get; private set; }
         public AddressBookViewHolder(View itemView) : base(itemView)
@@ -61,9 +61,9 @@ namespace DominaCloud
 
         public void OnClick(View view)
         {
-            if (pst.MACAddress == null)
+            if (device.MACAddress == null)
             {
-                if (pst.type == 2)
+                if (device.type == DeviceType.Antifurto)
                 {
                     ErroreDevice(Resource.String.erroremacmaster);
                 }
@@ -74,10 +74,10 @@ namespace DominaCloud
                 return;
             }
 
-            if (pst.type == 3)
+            if (device.type == DeviceType.Locale)
             {
                 //Device IOT
-                if (pst.Impianto == null)
+                if (device.Impianto == null)
                 {
                     var profiles = Connectivity.ConnectionProfiles;
                     if (!profiles.Contains(ConnectionProfile.WiFi))
@@ -99,26 +99,26 @@ namespace DominaCloud
                 GlobalValues.ShowWait("Loading");
             });
 
-            if (pst.type == 3)
+            if (device.type == DeviceType.Locale)
             {
-                if (pst.canRemoteConnect)
+                if (device.canRemoteConnect)
                 {
                     var th = new Thread(() =>
                     {
-                        ConnectionSupport.ConnectToIOTDevice(pst.LocalIpAddress, pst.MACAddress, pst.Impianto);
+                        ConnectionSupport.ConnectToIOTDevice(device.LocalIpAddress, device.MACAddress, device.Impianto);
                     });
                     th.Start();
                 }
                 else
                 {
-                    ConnectionSupport.doConnectLocale(pst.LocalIpAddress, new CookieContainer(), GlobalValues.mainVC);
+                    ConnectionSupport.doConnectLocale(device.LocalIpAddress, new CookieContainer(), GlobalValues.mainVC);
                 }
                 return;
             }
 
-            var cookie = ConnectionSupport.getCookie(pst, false);
+            var cookie = ConnectionSupport.getCookie(device, false);
 
-            ConnectionSupport.doSavedConnect(GlobalValues.mainVC.loadingOverlay, pst, GlobalValues.mainVC, cookie, !(GlobalValues.rh.isWifi), false);
+            ConnectionSupport.doSavedConnect(GlobalValues.mainVC.loadingOverlay, device, GlobalValues.mainVC, cookie, !(GlobalValues.rh.isWifi), false);
         }
 
         private void ErroreWifiNonTrovate()

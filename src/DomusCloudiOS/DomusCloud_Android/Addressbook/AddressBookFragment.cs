@@ -166,7 +166,7 @@ namespace DominaCloud
                                 old_dev.slaves = dev.slaves;
                                 old_dev.masters = dev.masters;
 
-                                if (dev.type == 3) // local iot
+                                if (dev.type == DeviceType.Locale) // local iot
                                 {
                                     if (dev.MACAddress != null && dev.MACAddress != "")
                                     {
@@ -308,7 +308,7 @@ namespace DominaCloud
                         dev.friendlyDesc = di.Ssid;
                     dev.originallyLocal = false;
 
-                    dev.type = 3;
+                    dev.type = DeviceType.Locale;
                     dev.MACAddress = di.RNMac;
                     dev.password = di.Pwd;
                     dev.canRemoteConnect = di.HasRouter;

@@ -81,7 +81,7 @@ namespace DominaCloud
         public TextView Date { get; private set; }
         public TextView Body { get; private set; }
         public ImageView ImgRead { get; private set; }
-        public remoteNotification pst;
+        public remoteNotification notification;
 
         public NotificationsViewHolder(View itemView) : base(itemView)
         {
