@@ -176,7 +176,6 @@ namespace DominaCloud
                             }
                             else
                             {
-                                dev.friendlyDesc = dev.friendlyDesc;
                                 dev.canRemoteConnect = true;
                                 dev.originallyLocal = false;
                                 locAB.Add(dev);
