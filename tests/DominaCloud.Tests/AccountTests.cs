@@ -65,7 +65,8 @@ namespace DominaCloud.Tests
 			Assert.Contains($"<username>{Mario}</username>", credentials);
 			Assert.Contains($"<hash>{State.Sha(Mario + "casa1234")}</hash>", credentials);
 			Assert.Equal(new[] { GlobalValues.curToken }, CloudUser(Mario).Tokens);
-			Shows("[Plants]", App.Restart());
+			App.Restart();
+			Shows("[Plants]", App.Do("waitfor \"[Plants]\""));
 			Shows("semaphoreGREEN", App.Do("tab 3"));
 		}
 
@@ -111,8 +112,8 @@ namespace DominaCloud.Tests
 			screen = App.Restart();
 			Shows("[Account]", screen);
 			Shows("semaphoreRED", screen);
-			screen = App.Do("tab 0");
-			Shows("Casa IoT", screen);
+			App.Do("tab 0");
+			screen = App.Do("waitfor \"Casa IoT\"");
 			Assert.DoesNotContain("Villa Mare", screen);
 		}
 
@@ -193,7 +194,8 @@ namespace DominaCloud.Tests
 			var email = NewUserLoggedIn("Sara");
 			App.Control("/notify?email=" + email + "&text=Garage%3A%20porta%20aperta");
 			App.Control("/notify?email=" + email + "&text=Cantina%3A%20allagamento");
-			Shows("Notifications (2)", App.Restart());
+			App.Restart();
+			Shows("Notifications (2)", App.Do("waitfor \"Notifications (2)\""));
 			var screen = App.Do("tab 1");
 			Assert.Contains("notif_body \"Cantina: allagamento\"", screen);
 			Assert.Contains("notif_body \"Garage: porta aperta\"", screen);

@@ -56,7 +56,8 @@ namespace DominaCloud.Tests
 			File.WriteAllText(Path.Combine(App.Home, "Documents", "credentials.xml"), credentials);
 			var text = "Start check " + Guid.NewGuid().ToString("N").Substring(0, 8);
 			App.Control("/notify?email=mario.rossi@example.com&text=" + Uri.EscapeDataString(text));
-			var screen = App.Restart();
+			App.Restart();
+			var screen = App.Do("waitfor \"[Plants]\"");
 			Assert.Contains("semaphoreGREEN", screen);
 			Assert.Contains("[Plants]", screen);
 			Assert.Contains(text, App.Do("tab 1"));
